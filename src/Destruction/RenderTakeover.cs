@@ -404,7 +404,7 @@ namespace MapDestruction.Destruction
                 if (!cp.Base.ComputeBounds().Intersects(region)) continue;
                 var part = cp.Base.SplitOff(pred);
                 if (part == null) continue;
-                var piece = SurfaceDeformer.Apply(part, rot: true);
+                var piece = SurfaceDeformer.Apply(part, render: true);
                 if (piece == null) continue;
                 if (detach == null) detach = piece;
                 else detach.Append(piece);
@@ -432,7 +432,7 @@ namespace MapDestruction.Destruction
             {
                 if (kv.Base == null || kv.Base.TriangleCount == 0) continue;
                 // 떼어낸 청크는 변형된 모양으로 센다
-                var surface = SurfaceDeformer.Apply(kv.Base, rot: false);
+                var surface = SurfaceDeformer.Apply(kv.Base, render: false);
                 if (surface == null || surface.TriangleCount == 0) continue;
                 triangles += surface.TriangleCount;
                 box.Encapsulate(surface.ComputeBounds());
@@ -472,7 +472,7 @@ namespace MapDestruction.Destruction
         public void RebuildChunk(Int3 key)
         {
             if (!_chunks.TryGetValue(key, out var cp)) return;
-            var d = SurfaceDeformer.Apply(cp.Base!, rot: true, activeBox: ChunkBox(key));
+            var d = SurfaceDeformer.Apply(cp.Base!, render: true, chunkBox: ChunkBox(key));
             if (d == null || d.TriangleCount == 0) { if (cp.Go != null) cp.Go.SetActive(false); return; }
             if (cp.Go == null) cp.Go = CreatePiece("MD_RD_" + _name, out cp.Mf);
             cp.Mesh = d.ToUnityMesh(cp.Mesh, "MD_RD_" + _name);

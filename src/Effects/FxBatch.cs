@@ -30,7 +30,7 @@ namespace MapDestruction.Effects
 
         public MeshData Begin()
         {
-            _md = new MeshData(subCount: 1, withNormals: true, withTangents: true, withUv0: true, withUv2: false, withColors: _colors);
+            _md = new MeshData(subCount: 1, nrm: true, tan: true, uv0: true, uv1: false, col: _colors);
             return _md;
         }
 

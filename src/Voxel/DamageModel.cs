@@ -115,7 +115,7 @@ namespace MapDestruction.Voxel
             float freqScale = 1f / (cell * 2.5f);      // 침식 노이즈 주파수
 
             // 딥 캐리: 충격점이 표면 밑 깊숙이 있으면 그 깊이의 95%를 추가 침식으로 전달
-            float deep = mode == Mode.Potential ? 0f : MathF.Max(0f, -VoxelWorld.SampleSdf0(p));
+            float deep = mode == Mode.Potential ? 0f : MathF.Max(0f, -VoxelWorld.SampleSdf0(p, 1f));
             float deepCover = deep * MathUtil.Clamp01((deep - cell * 0.5f) / cell) * DeepCarry;
 
             foreach (var k in chunkKeys)

@@ -43,7 +43,7 @@ namespace MapDestruction.Voxel
         }
         public void DestroyRuntime()
         {
-            if (_broken != null) Object.Destroy(_broken);
+            if (_broken != null) UnityEngine.Object.Destroy(_broken);
             _broken = null;
         }
     }

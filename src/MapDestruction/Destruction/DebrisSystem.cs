@@ -72,7 +72,7 @@ public static class DebrisSystem
         foreach (var v in sc) bb.Encapsulate(v);
         float inv = 1f / MathF.Max(bb.Size.x, MathF.Max(bb.Size.y, bb.Size.z));
 
-        var md = new MeshData(1, true, false, true);
+        var md = new MeshData(1, true, false, true, false, false);
         for (int i = 0; i < faces.Length; i += 3)
         {
             var p0 = sc[faces[i]] * inv;

@@ -355,7 +355,7 @@ namespace MapDestruction.Destruction
                 actual[ax + aw * (ay + ah * az)] = Mathf.Min(F[i], -cell * 0.05f);
             }
             var island2 = SurfaceNets.Build(actual, aw, ah, ad,
-                new V3(x0, y0, z0) * cell, cell, weldBand: 1f);
+                new V3(x0, y0, z0) * cell, cell, uvScale: 1f);
 
             byte dominant = 0;
             int dominantCount = -1;

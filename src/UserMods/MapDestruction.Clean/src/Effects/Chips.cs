@@ -260,7 +260,7 @@ public static class Chips
                 var t = b; b = cc; cc = t;
             }
             FxBatch.FlatTri(md, a, b, cc,
-                uv, 0.08f);
+                uv, 0.08f, C4.White);
         }
     }
 

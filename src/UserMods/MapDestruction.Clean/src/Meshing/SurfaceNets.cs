@@ -20,7 +20,7 @@ public static class SurfaceNets
         for (int i = 0; i < cellVert.Length; i++) cellVert[i] = -2;
 
         // One submesh with UV0, normals and tangents.
-        var md = new MeshData(1, hasUv0: true, hasNrm: true, hasTan: true);
+        var md = new MeshData(1, uv0: true, nrm: true, tan: true, uv1: false, col: false);
         var l = md.Sub[0];
         var cf = new float[8];
 
