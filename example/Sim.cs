@@ -74,6 +74,8 @@ public sealed class Sim
         var ground = Block("Terrain_Ground", new Vector3(30, 0, 0), Vector3.one, "Dirt_Mat", 13, mesh: Locked(Terrain()), collider: false);
         var gc = ground.AddComponent<BoxCollider>(); gc.center = new Vector3(0, -0.25f, 0); gc.size = new Vector3(30, 0.5f, 30);
 
+        var block = Block("Concrete_Block", new Vector3(5.5f, 0.5f, 3), new Vector3(1, 1, 1), "Concrete_Mat", 13);
+        block.AddComponent<Rigidbody>().isKinematic = true;              // a static body that the game may still move
         var crate = Block("Crate_Prop", new Vector3(2, 0.25f, -2), new Vector3(0.5f, 0.5f, 0.5f), "Wood_Crate_Mat", 12);
         crate.AddComponent<Rigidbody>().mass = 20f;
         crate.AddComponent<InteractableHost>();
@@ -221,9 +223,7 @@ public sealed class Sim
                     Gun.transform.rotation = Quaternion.LookRotation(V(4));
                     return Game.Shoot(Gun, a.Length > 7 ? F(7) : 1f) ? "shot hit" : "shot missed";
                 case "frames": Host.Frames(int.Parse(a[1])); return "";
-                case "ray":
-                    return Physics.Raycast(V(1), V(4), out RaycastHit h, 500f, ~0, QueryTriggerInteraction.Ignore)
-                        ? $"{h.collider.gameObject.name} {h.distance.ToString("0.000", CultureInfo.InvariantCulture)}" : "nothing";
+                case "ray": return Ray(V(1), V(4).normalized);
                 case "set":
                     var cat = MelonPreferences.GetCategory("MapDestruction");
                     foreach (var e in cat.Entries) if (e.Identifier == a[1]) { e.Parse(a[2]); cat.SaveToFile(); return $"{a[1]} = {a[2]}"; }
@@ -247,6 +247,15 @@ public sealed class Sim
             }
         }
         catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException) { return "bad command: " + line.Trim(); }
+    }
+
+    /// <summary>The first hit past loose debris (which the real engine's physics would have thrown clear).</summary>
+    static string Ray(Vector3 o, Vector3 d)
+    {
+        for (float skip = 0f; Physics.Raycast(o + d * skip, d, out RaycastHit h, 500f, ~0, QueryTriggerInteraction.Ignore); skip += h.distance + 0.001f)
+            if (!DebrisSystem.IsDebris(h.rigidbody))
+                return $"{h.collider.gameObject.name} {(skip + h.distance).ToString("0.000", CultureInfo.InvariantCulture)}";
+        return "nothing";
     }
 
     /// <summary>A body moving with velocity v from p: the first collider on its path gets OnCollisionEnter.</summary>
@@ -276,7 +285,7 @@ public sealed class Sim
         return result;
     }
 
-    static Transform Find(string name) =>
+    public static Transform Find(string name) =>
         Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.gameObject.name == name);
 
     string Status()

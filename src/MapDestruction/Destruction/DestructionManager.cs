@@ -174,8 +174,9 @@ public static class DestructionManager
         if (!ready) return false;
 
         var keys = new List<Int3>(_keys);
-        TakeOverIn(new Box3(e.Point - new V3(r, r, r), e.Point + new V3(r, r, r)));
-        foreach (var k in keys) VoxelWorld.Get(k).Capability = CapabilityOf(k);
+        var sphereBox = new Box3(e.Point - new V3(r, r, r), e.Point + new V3(r, r, r));
+        TakeOverIn(sphereBox);
+        foreach (var k in keys) VoxelWorld.Get(k).Capability = CapabilityOf(k, sphereBox);
 
         var flipped = new HashSet<Int3>();
         var res = DamageModel.Apply(e, prof, keys, flipped);
@@ -216,8 +217,8 @@ public static class DestructionManager
         return true;
     }
 
-    /// <summary>청크 위 렌더러들이 모양 변화를 따라갈 수 있는 정도 (OpMesh.Caps).</summary>
-    private static int CapabilityOf(Int3 k)
+    /// <summary>충격 범위 안에서 청크 위 렌더러들이 모양 변화를 따라갈 수 있는 정도 (OpMesh.Caps).</summary>
+    private static int CapabilityOf(Int3 k, Box3 sphereBox)
     {
         float cw = VoxelWorld.ChunkWorld;
         var box = new Box3(new V3(k.X, k.Y, k.Z) * cw, new V3(k.X + 1, k.Y + 1, k.Z + 1) * cw);
@@ -225,6 +226,7 @@ public static class DestructionManager
         StaticIndex.QueryRenderers(box, _rq);
         foreach (var re in _rq)
         {
+            if (!re.Box.Intersects(sphereBox)) continue;
             var t = re.Takeover;
             if (t == null || !t.Ready) return OpMesh.Caps.None;
             if (t.IsProxy && t.HasChunk(k)) cap = OpMesh.Caps.BreakOnly;

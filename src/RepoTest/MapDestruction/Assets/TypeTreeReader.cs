@@ -226,7 +226,7 @@ internal static class TypeTreeReader
             }
         }
         int prim = TypeNode.PrimitiveSize(n.Type);
-        if (prim > 0 && n.Children.Count == 0) { r.Skip(prim); return; }
+        if (prim > 0 && n.Children.Count == 0) { r.Skip(prim); if (n.Aligned) r.Align(4); return; }
 
         if (n.IsArrayWrapper)
         {
