@@ -32,6 +32,7 @@ public sealed class Sim
     /// lays out the level, raises the level-loaded hook and runs frames until the map scan is done.</summary>
     public void Start(string dir = null, Action<string> beforeLoad = null)
     {
+        Hooking.RaiseLevelUnloaded();   // leave the last start's level first, as the game does: the mod's statics live on
         Host.Reset();
         Dir = dir ?? Path.Combine(AppContext.BaseDirectory, "run-" + Guid.NewGuid().ToString("N")[..8]);
         MelonLoader.Utils.MelonEnvironment.UserDataDirectory = Path.Combine(Dir, "UserData");

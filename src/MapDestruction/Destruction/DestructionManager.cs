@@ -182,8 +182,8 @@ public static class DestructionManager
         var res = DamageModel.Apply(e, prof, keys, flipped);
         if (res.Changed)
         {
-            var dirty = new HashSet<Int3>(res.ChangedChunks);
-            dirty.UnionWith(res.NeighborChunks);
+            var dirty = new HashSet<Int3>(res.ChangedChunks ?? new HashSet<Int3>());
+            if (res.NeighborChunks != null) dirty.UnionWith(res.NeighborChunks);
             MarkDirty(dirty);
         }
 

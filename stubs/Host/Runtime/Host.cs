@@ -14,12 +14,11 @@ public static class Host
 
     public static MelonMod Mod { get; private set; }
 
-    /// <summary>Destroys every object, resets Time, layer names, platform and the in-memory preferences, then raises Resetting.</summary>
+    /// <summary>Destroys every object, resets layer names, platform and the in-memory preferences, then raises Resetting.</summary>
     public static void Reset()
     {
         foreach (var o in UnityEngine.Object.Live()) UnityEngine.Object.Destroy(o);
-        Time.time = Time.deltaTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = 0f;
-        Time.frameCount = 0;
+        Time.deltaTime = Time.unscaledDeltaTime = 0f;   // time runs on, as in one game process (the mod's statics keep theirs)
         System.Array.Clear(LayerMask.Names);
         Application.platform = RuntimePlatform.WindowsPlayer;
         MelonPreferences.Forget();
