@@ -182,7 +182,7 @@ public static class DestructionManager
         var res = DamageModel.Apply(e, prof, keys, flipped);
         if (res.Changed)
         {
-            var dirty = new HashSet<Int3>(res.ChangedChunks ?? new HashSet<Int3>());
+            var dirty = res.ChangedChunks ?? new HashSet<Int3>();
             if (res.NeighborChunks != null) dirty.UnionWith(res.NeighborChunks);
             MarkDirty(dirty);
         }
