@@ -92,7 +92,8 @@ public class FallAndEffectsTests
     [Fact]
     public void DebrisRestsShrinksAndExpires()
     {
-        var sim = Fixture.Start("FrameBudgetMs = 1000\nDebrisLifetime = 2\nRubbleLifetime = 4\nFallingParts = false");
+        // lifetimes 2.4–3.6 s, so a piece that lands before the next rest check (every 0.5 s) is always judged at rest
+        var sim = Fixture.Start("FrameBudgetMs = 1000\nDebrisLifetime = 3\nRubbleLifetime = 6\nFallingParts = false");
         sim.Run("throw 0 1.5 1 0 0 6 10");
         Until(() => DebrisSystem.ActiveCount > 0);
         var pieces = DestructionManager.Root.GetComponentsInChildren<Rigidbody>().Where(DebrisSystem.IsDebris).ToArray();
@@ -100,12 +101,12 @@ public class FallAndEffectsTests
         var rest = pieces[0];
         float size = rest.transform.localScale.x;
         rest.velocity = rest.angularVelocity = Vector3.zero;   // it lands (the stand-in has no physics)
-        Fixture.Frames(270);                                    // 3 s: the moving ones went after DebrisLifetime
+        Fixture.Frames(360);                                    // 4 s: the moving ones went after DebrisLifetime
         Assert.Equal(1, DebrisSystem.ActiveCount);
         Assert.True(rest.gameObject.activeSelf);
-        Fixture.Frames(63);                                     // 3.7 s: within its last 1.2 s of RubbleLifetime
+        Fixture.Frames(150);                                    // 5.7 s: within its last 1.2 s of RubbleLifetime
         Assert.InRange(rest.transform.localScale.x, 0.01f, size * 0.9f);
-        Fixture.Frames(90);
+        Fixture.Frames(100);
         Assert.Equal(0, DebrisSystem.ActiveCount);
     }
 

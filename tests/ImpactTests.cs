@@ -17,7 +17,7 @@ public class ImpactTests
     [Fact]
     public void ThrownBodyCarvesTheConcreteWall()
     {
-        var sim = Fixture.Start();
+        var sim = Fixture.Start("FrameBudgetMs = 1000\nFallingParts = false");   // no cut-off parts: the wall is small
         float before = Depth(sim);
         Assert.Equal("hit Concrete_Wall", sim.Run("throw 0 1.5 1 0 0 6 10"));
         Fixture.Frames(400);

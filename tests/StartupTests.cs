@@ -77,7 +77,7 @@ public class StartupTests
     [Fact]
     public void UnloadGivesEveryOriginalBackAndLoadWorksAgain()
     {
-        var sim = Fixture.Start();
+        var sim = Fixture.Start(Budget + "FallingParts = false");
         int rendCount = StaticIndex.RendererCount;
         Assert.Equal("hit Concrete_Wall", sim.Run("throw 0 1.5 1 0 0 6 10"));
         Fixture.Frames(400);

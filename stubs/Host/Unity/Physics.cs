@@ -191,7 +191,29 @@ public class MeshCollider : Collider
             _tri = value != null ? value.Subs.SelectMany(s => s).ToArray() : System.Array.Empty<int>();
             _local = default;
             if (_v.Length > 0) { _local = new Bounds(_v[0], Vector3.zero); foreach (var p in _v) _local.Encapsulate(p); }
+            _order = Enumerable.Range(0, _tri.Length / 3).ToArray();
+            _root = _order.Length > 0 ? Cook(0, _order.Length) : null;
         }
+    }
+
+    /// <summary>A bounding-volume tree over the triangles (as PhysX's midphase), so a ray tests only the triangles near it.</summary>
+    sealed class Node { public Bounds Box; public Node L, R; public int Start, Count; }
+    int[] _order = System.Array.Empty<int>();
+    Node _root;
+
+    Node Cook(int start, int count)
+    {
+        var n = new Node { Start = start, Count = count, Box = new Bounds(_v[_tri[_order[start] * 3]], Vector3.zero) };
+        for (int i = start; i < start + count; i++)
+            for (int k = 0; k < 3; k++) n.Box.Encapsulate(_v[_tri[_order[i] * 3 + k]]);
+        if (count <= 8) return n;
+        var size = n.Box.size;
+        int axis = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
+        float Key(int t) => At(_v[_tri[t * 3]] + _v[_tri[t * 3 + 1]] + _v[_tri[t * 3 + 2]], axis);
+        System.Array.Sort(_order, start, count, Comparer<int>.Create((a, b) => Key(a).CompareTo(Key(b))));
+        n.L = Cook(start, count / 2);
+        n.R = Cook(start + count / 2, count - count / 2);
+        return n;
     }
 
     public override Bounds bounds => _mesh == null ? new Bounds(transform.position, Vector3.zero) : Renderer.WorldBox(_local, transform.localToWorldMatrix);
@@ -203,25 +225,33 @@ public class MeshCollider : Collider
         if (_tri.Length == 0) return false;
         var w2l = transform.worldToLocalMatrix;
         var lo = w2l.MultiplyPoint3x4(o); var ld = w2l.MultiplyVector(d);
-        if (!SlabHit(_local, lo, ld, max)) return false;
         Vector3 best = default;
-        for (int i = 0; i + 2 < _tri.Length; i += 3)
+        var stack = new Stack<Node>();
+        stack.Push(_root);
+        while (stack.Count > 0)
         {
-            Vector3 a = _v[_tri[i]], e1 = _v[_tri[i + 1]] - a, e2 = _v[_tri[i + 2]] - a;
-            var fn = Vector3.Cross(e1, e2);
-            if (Vector3.Dot(fn, ld) >= 0f) continue;   // back side (a mirroring scale keeps faces outward, as PhysX does)
-            var pv = Vector3.Cross(ld, e2);
-            float det = Vector3.Dot(e1, pv);
-            if (MathF.Abs(det) < 1e-20f) continue;
-            float inv = 1f / det;
-            var tv = lo - a;
-            float u = Vector3.Dot(tv, pv) * inv;
-            if (u < 0f || u > 1f) continue;
-            var qv = Vector3.Cross(tv, e1);
-            float v = Vector3.Dot(ld, qv) * inv;
-            if (v < 0f || u + v > 1f) continue;
-            float tt = Vector3.Dot(e2, qv) * inv;
-            if (tt >= 0f && tt < t) { t = tt; best = fn; }
+            var node = stack.Pop();
+            if (!SlabHit(node.Box, lo, ld, MathF.Min(max, t))) continue;
+            if (node.L != null) { stack.Push(node.L); stack.Push(node.R); continue; }
+            for (int j = node.Start; j < node.Start + node.Count; j++)
+            {
+                int i = _order[j] * 3;
+                Vector3 a = _v[_tri[i]], e1 = _v[_tri[i + 1]] - a, e2 = _v[_tri[i + 2]] - a;
+                var fn = Vector3.Cross(e1, e2);
+                if (Vector3.Dot(fn, ld) >= 0f) continue;   // back side (a mirroring scale keeps faces outward, as PhysX does)
+                var pv = Vector3.Cross(ld, e2);
+                float det = Vector3.Dot(e1, pv);
+                if (MathF.Abs(det) < 1e-20f) continue;
+                float inv = 1f / det;
+                var tv = lo - a;
+                float u = Vector3.Dot(tv, pv) * inv;
+                if (u < 0f || u > 1f) continue;
+                var qv = Vector3.Cross(tv, e1);
+                float v = Vector3.Dot(ld, qv) * inv;
+                if (v < 0f || u + v > 1f) continue;
+                float tt = Vector3.Dot(e2, qv) * inv;
+                if (tt >= 0f && tt < t) { t = tt; best = fn; }
+            }
         }
         if (float.IsPositiveInfinity(t) || t > max) return false;
         n = NormalToWorld(w2l, best).normalized;
