@@ -164,9 +164,13 @@ public class Transform : Component
     Transform _parent;
     internal Transform() { }
 
-    public Vector3 localPosition { get; set; }
-    public Quaternion localRotation { get; set; } = Quaternion.identity;
-    public Vector3 localScale { get; set; } = Vector3.one;
+    Vector3 _lp, _ls = Vector3.one;
+    Quaternion _lr = Quaternion.identity;
+    Matrix4x4? _l2w, _w2l;   // kept until this transform or one above it changes, as the engine does
+    public Vector3 localPosition { get => _lp; set { _lp = value; Changed(); } }
+    public Quaternion localRotation { get => _lr; set { _lr = value; Changed(); } }
+    public Vector3 localScale { get => _ls; set { _ls = value; Changed(); } }
+    void Changed() { _l2w = _w2l = null; foreach (var c in Children) c.Changed(); }
 
     public Transform parent { get => _parent; set => SetParent(value, true); }
     public Transform root => _parent == null ? this : _parent.root;
@@ -181,6 +185,7 @@ public class Transform : Component
         _parent?.Children.Remove(this);
         _parent = p;
         p?.Children.Add(this);
+        Changed();
         if (!worldPositionStays) return;
         position = pos; rotation = rot;
         var ps = p?.lossyScale ?? Vector3.one;
@@ -205,15 +210,9 @@ public class Transform : Component
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
 
-    public Matrix4x4 localToWorldMatrix
-    {
-        get
-        {
-            var m = Matrix4x4.TRS(localPosition, localRotation, localScale);
-            return _parent == null ? m : _parent.localToWorldMatrix * m;
-        }
-    }
-    public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+    public Matrix4x4 localToWorldMatrix =>
+        _l2w ??= (_parent == null ? Matrix4x4.identity : _parent.localToWorldMatrix) * Matrix4x4.TRS(_lp, _lr, _ls);
+    public Matrix4x4 worldToLocalMatrix => _w2l ??= localToWorldMatrix.inverse;
 
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);

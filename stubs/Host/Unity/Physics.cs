@@ -200,6 +200,7 @@ public class MeshCollider : Collider
     sealed class Node { public Bounds Box; public Node L, R; public int Start, Count; }
     int[] _order = System.Array.Empty<int>();
     Node _root;
+    [ThreadStatic] static Stack<Node> _stack;
 
     Node Cook(int start, int count)
     {
@@ -226,7 +227,8 @@ public class MeshCollider : Collider
         var w2l = transform.worldToLocalMatrix;
         var lo = w2l.MultiplyPoint3x4(o); var ld = w2l.MultiplyVector(d);
         Vector3 best = default;
-        var stack = new Stack<Node>();
+        var stack = _stack ??= new Stack<Node>();
+        stack.Clear();
         stack.Push(_root);
         while (stack.Count > 0)
         {
