@@ -223,7 +223,15 @@ public sealed class Sim
                     Gun.transform.position = V(1);
                     Gun.transform.rotation = Quaternion.LookRotation(V(4));
                     return Game.Shoot(Gun, a.Length > 7 ? F(7) : 1f) ? "shot hit" : "shot missed";
-                case "frames": Host.Frames(int.Parse(a[1])); return "";
+                case "frames":                                  // 90 a second, in step with the clock as in the game
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    for (int i = 1, n = int.Parse(a[1]); i <= n; i++)
+                    {
+                        Host.Frame();
+                        int wait = (int)(i * 1000L / 90 - clock.ElapsedMilliseconds);
+                        if (wait > 0) Thread.Sleep(wait);
+                    }
+                    return "";
                 case "ray": return Ray(V(1), V(4).normalized);
                 case "set":
                     var cat = MelonPreferences.GetCategory("MapDestruction");
