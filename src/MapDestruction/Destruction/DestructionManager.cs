@@ -42,7 +42,6 @@ public static class DestructionManager
     private static readonly HashSet<int> _explained = new();
     private static float _nextAwait, _nextWatch;
 
-    private static readonly List<Int3> _keys = new();
     private static readonly List<StaticIndex.RendererEntry> _rq = new();
     private static readonly List<StaticIndex.ColliderEntry> _cq = new();
 
@@ -164,16 +163,16 @@ public static class DestructionManager
         var prof = pe?.Profile ?? MaterialProfiles.Default;
 
         float r = DamageModel.InfluenceRadius(e, prof);
-        VoxelWorld.ChunksInSphere(e.Point, r, _keys);
+        var keys = new List<Int3>();
+        VoxelWorld.ChunksInSphere(e.Point, r, keys);
         bool ready = true;
-        foreach (var k in _keys)
+        foreach (var k in keys)
         {
             EnsureVoxelized(k);
             if (!VoxelWorld.Get(k).Voxelized) ready = false;
         }
         if (!ready) return false;
 
-        var keys = new List<Int3>(_keys);
         var sphereBox = new Box3(e.Point - new V3(r, r, r), e.Point + new V3(r, r, r));
         TakeOverIn(sphereBox);
         foreach (var k in keys) VoxelWorld.Get(k).Capability = CapabilityOf(k, sphereBox);
@@ -246,10 +245,10 @@ public static class DestructionManager
     public static void TakeOverIn(Box3 b)
     {
         StaticIndex.QueryRenderers(b, _rq);
-        foreach (var e in _rq.ToArray())
+        foreach (var e in _rq)
             if (e.Takeover == null && !e.Failed && !e.AwaitingMesh && !_busy.Contains(e)) TryTake(e);
         StaticIndex.QueryColliders(b, _cq);
-        foreach (var e in _cq.ToArray())
+        foreach (var e in _cq)
             if (e.Takeover == null && !e.Failed && !e.AwaitingMesh && !_busy.Contains(e)) TryTake(e);
     }
 
