@@ -223,12 +223,13 @@ public sealed class Sim
                     Gun.transform.position = V(1);
                     Gun.transform.rotation = Quaternion.LookRotation(V(4));
                     return Game.Shoot(Gun, a.Length > 7 ? F(7) : 1f) ? "shot hit" : "shot missed";
-                case "frames":                                  // 90 a second, in step with the clock as in the game
+                case "frames":                                  // `rate` a second (90), in step with the clock as in the game
                     var clock = System.Diagnostics.Stopwatch.StartNew();
+                    int rate = a.Length > 2 ? int.Parse(a[2]) : 90;
                     for (int i = 1, n = int.Parse(a[1]); i <= n; i++)
                     {
-                        Host.Frame();
-                        int wait = (int)(i * 1000L / 90 - clock.ElapsedMilliseconds);
+                        Host.Frame(1f / rate);
+                        int wait = (int)(i * 1000L / rate - clock.ElapsedMilliseconds);
                         if (wait > 0) Thread.Sleep(wait);
                     }
                     return "";
@@ -255,7 +256,7 @@ public sealed class Sim
                 default: return "unknown command: " + a[0];
             }
         }
-        catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException) { return "bad command: " + line.Trim(); }
+        catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or DivideByZeroException) { return "bad command: " + line.Trim(); }
     }
 
     /// <summary>The first hit past loose debris (which the real engine's physics would have thrown clear).</summary>

@@ -133,7 +133,7 @@ public class StartupTests
         StandIn.Host.Frames(300, 1f / 30f);
         Assert.Equal(1f, PerfGuard.FxScale);
         sim.Run("set AutoPerformance true");
-        StandIn.Host.Frames(60, 1f / 30f);    // 2 s
+        sim.Run("frames 60 30");             // 2 s of a slow game, as the example plays it
         Assert.InRange(PerfGuard.FxScale, 0.26f, 0.99f);
         StandIn.Host.Frames(600, 1f / 30f);
         Assert.Equal(PerfGuard.MinScale, PerfGuard.FxScale);
