@@ -114,6 +114,17 @@ public class FallAndEffectsTests
     public void CracksGrowAndDropChipsFallAgain()
     {
         var sim = Fixture.Start("FrameBudgetMs = 1000\nConfigVersion = 4\nFxCracks = true\nFallingParts = false");
+        // every ray of the crack atlas runs outward from where it leaves the clear disc, none turns back into it
+        var tex = (Texture2D)FxAssets.Crack.mainTexture; Color32[] px = tex.GetPixels32(); int n = tex.height;
+        for (int c = 0; c < FxAssets.CrackVariants; c++)
+        {
+            var ink = new List<(float r, float ang)>();
+            for (int y = 0; y < n; y++) for (int x = 0; x < n; x++)
+                    if (px[y * tex.width + c * n + x].a > 100)
+                        ink.Add((MathF.Sqrt(MathF.Pow((x + .5f) / n - .5f, 2) + MathF.Pow((y + .5f) / n - .5f, 2)), MathF.Atan2((y + .5f) / n - .5f, (x + .5f) / n - .5f)));
+            foreach (var s in ink.Where(i => i.r > 0.15f && i.r < 0.16f))
+                Assert.Contains(ink, o => o.r > 0.175f && o.r < 0.185f && MathF.Abs(MathF.IEEERemainder(o.ang - s.ang, 2 * MathF.PI)) < 0.15f);
+        }
         sim.Run("throw 0 1.5 1 0 0 6 5");
         Until(() => Cracks.Count > 0);
         float early = Cracks.MaxSizeForTests();

@@ -188,7 +188,7 @@ namespace MapDestruction.Effects
             for (float t = r0; t < r1;)
             {
                 float local = System.MathF.Atan2(y - .5f, x - .5f);
-                dir += (local - dir) * 0.35f + rng.Range(-0.18f, 0.18f) + (rng.Value < 0.12f ? rng.Range(-0.6f, 0.6f) : 0f); // smooth toward local dir + small jitter + rare kink
+                dir += System.MathF.IEEERemainder(local - dir, 2f * System.MathF.PI) * 0.35f + rng.Range(-0.18f, 0.18f) + (rng.Value < 0.12f ? rng.Range(-0.6f, 0.6f) : 0f); // smooth toward local dir (shorter way round) + small jitter + rare kink
                 float L = step * rng.Range(0.6f, 1.6f);
                 float nx = x + System.MathF.Cos(dir) * L, ny = y + System.MathF.Sin(dir) * L;
                 float fr = (t - r0) / System.MathF.Max(0.001f, r1 - r0);
