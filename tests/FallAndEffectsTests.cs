@@ -120,8 +120,10 @@ public class FallAndEffectsTests
         {
             var ink = new List<(float r, float ang)>();
             for (int y = 0; y < n; y++) for (int x = 0; x < n; x++)
-                    if (px[y * tex.width + c * n + x].a > 100)
-                        ink.Add((MathF.Sqrt(MathF.Pow((x + .5f) / n - .5f, 2) + MathF.Pow((y + .5f) / n - .5f, 2)), MathF.Atan2((y + .5f) / n - .5f, (x + .5f) / n - .5f)));
+                {
+                    float u = (x + .5f) / n - .5f, v = (y + .5f) / n - .5f;
+                    if (px[y * tex.width + c * n + x].a > 100) ink.Add((MathF.Sqrt(u * u + v * v), MathF.Atan2(v, u)));
+                }
             foreach (var s in ink.Where(i => i.r > 0.15f && i.r < 0.16f))
                 Assert.Contains(ink, o => o.r > 0.175f && o.r < 0.185f && MathF.Abs(MathF.IEEERemainder(o.ang - s.ang, 2 * MathF.PI)) < 0.15f);
         }
