@@ -54,7 +54,7 @@ namespace MapDestruction.Assets
             uint uInfo = ReadU32BE(fs);
             uint flags = ReadU32BE(fs);
 
-            if ((flags & 0x1400) != 0 && NewFlags(EngineVersion))
+            if ((flags & 0x1400) != 0 && UsesNewArchiveFlags(EngineVersion))
             { why = "암호화된 번들"; return false; }
 
             if (format >= 7) Align(fs, 16);
@@ -73,7 +73,7 @@ namespace MapDestruction.Assets
             byte[] blockData = DecompressInfo(info, (int)uInfo, (int)(flags & 0x3F), out why);
             if (blockData == null) return false;
 
-            if (NewFlags(EngineVersion) && (flags & 0x200u) != 0) Align(fs, 16);
+            if (UsesNewArchiveFlags(EngineVersion) && (flags & 0x200u) != 0) Align(fs, 16);
 
             long dataStart = fs.Position;
             int p = 16;
@@ -121,7 +121,7 @@ namespace MapDestruction.Assets
             return true;
         }
 
-        private static bool NewFlags(string ver)
+        private static bool UsesNewArchiveFlags(string ver)
         {
             if (ver == null) return true;
             string[] a = ver.Split('.');

@@ -15,7 +15,7 @@ namespace MapDestruction.Assets
     {
         public enum Status { Ok, Pending, Failed }
 
-        private sealed class Loc { public string Bundle; public MeshSummary S; }
+        private sealed class Loc { public string Bundle; public MeshSummary Summary; }
 
         /// <summary>마지막 Pending 이 색인 작성 때문이었으면 true(아니면 디코드 대기).</summary>
         public static bool LastPendingWasIndex { get; private set; }
@@ -48,9 +48,9 @@ namespace MapDestruction.Assets
             if (_index.TryGetValue(name ?? "", out var list))
                 foreach (var l in list)
                 {
-                    if (l.S.VertexCount != vertexCount || l.S.SubMeshCount != subMeshCount) continue;
+                    if (l.Summary.VertexCount != vertexCount || l.Summary.SubMeshCount != subMeshCount) continue;
                     any = true;
-                    float sc = pick(l.S.Center, l.S.Extent);
+                    float sc = pick(l.Summary.Center, l.Summary.Extent);
                     if (sc >= 0f && sc < bestScore) { bestScore = sc; best = l; }
                 }
             if (best == null)
@@ -103,7 +103,7 @@ namespace MapDestruction.Assets
                             var s = MeshAsset.ReadSummary(sf, o);
                             if (string.IsNullOrEmpty(s.Name)) continue;
                             if (!idx.TryGetValue(s.Name, out var l)) idx[s.Name] = l = new List<Loc>();
-                            l.Add(new Loc { Bundle = path, S = s });
+                            l.Add(new Loc { Bundle = path, Summary = s });
                             meshes++;
                         }
                         catch (Exception) { bad++; }
@@ -121,9 +121,9 @@ namespace MapDestruction.Assets
             try
             {
                 using var b = BundleFile.Open(l.Bundle, out why);
-                var e = b?.Find(l.S.Cab);
+                var e = b?.Find(l.Summary.Cab);
                 var sf = e != null ? Load(b, e) : null;
-                var o = sf?.Objects.Find(x => x.PathId == l.S.PathId);
+                var o = sf?.Objects.Find(x => x.PathId == l.Summary.PathId);
                 if (b != null) why = o == null ? "번들 안에서 메시를 못 찾음" : null;
                 var dm = o != null ? MeshAsset.Decode(b, sf, o, out why) : null;
                 if (dm != null)
@@ -133,7 +133,7 @@ namespace MapDestruction.Assets
                 }
             }
             catch (Exception ex) { why = ex.Message; }
-            why = $"게임 파일 디코드 실패 ({l.S.Name}): {why ?? "?"}";
+            why = $"게임 파일 디코드 실패 ({l.Summary.Name}): {why ?? "?"}";
             Log.Queue(why);
             return why;
         }

@@ -81,7 +81,7 @@ namespace MapDestruction.Assets
             var isRepG2 = Init(kNumStates);
             var isRep0Long = Init(kNumStates << kNumPosBitsMax);
             var posSlot = Init(kNumLenToPosStates << 6);
-            var posDec = Init(115);
+            var posDec = Init(1 + kNumFullDistances - kEndPosModelIndex);
             var posAlign = Init(1 << kNumAlignBits);
             var lenDec = new LenDecoder(); var repDec = new LenDecoder();
             var litDec = Init(0x300 << (lc + lp));

@@ -106,19 +106,19 @@ namespace MapDestruction.Assets
             var d = new DecodedMesh { Name = fields.TryGetValue("m_Name", out var nm) ? nm as string : "?" };
             if (fields.TryGetValue("m_MeshCompression", out var mc) && TypeTreeReader.L(mc) != 0)
             { why = "압축된 메시(미지원)"; return null; }
-            var aabb = fields.TryGetValue("m_LocalAABB", out var la) ? la : null;
+            var aabb = fields.GetValueOrDefault("m_LocalAABB");
             d.Center = V3Of(TypeTreeReader.Get(aabb, "m_Center"));
             d.Extent = V3Of(TypeTreeReader.Get(aabb, "m_Extent"));
 
-            var vd = fields.TryGetValue("m_VertexData", out var vdo) ? vdo : null;
+            var vd = fields.GetValueOrDefault("m_VertexData");
             int vcount = (int)TypeTreeReader.L(TypeTreeReader.Get(vd, "m_VertexCount"));
             var channels = TypeTreeReader.Get(vd, "m_Channels") as List<object>;
             var data = TypeTreeReader.Get(vd, "m_DataSize") as byte[];
             if (vcount <= 0 || channels == null || channels.Count == 0) { why = "정점 없음"; return null; }
-            // 스트림 데이터 — 버퍼가 번들 안 리소스 파일(.ress)에 있고 m_DataSize는 비어 있다.
-            if ((data == null || data.Length == 0))
+            // 스트림 데이터 — 버퍼가 번들 안 리소스 파일(.resS)에 있고 m_DataSize는 비어 있다.
+            if (data == null || data.Length == 0)
             {
-                var sd = fields.TryGetValue("m_StreamData", out var sdo) ? sdo : null;
+                var sd = fields.GetValueOrDefault("m_StreamData");
                 long soff = TypeTreeReader.L(TypeTreeReader.Get(sd, "offset"));
                 long ssize = TypeTreeReader.L(TypeTreeReader.Get(sd, "size"));
                 string spath = TypeTreeReader.Get(sd, "path") as string;
@@ -144,66 +144,66 @@ namespace MapDestruction.Assets
                          (int)TypeTreeReader.L(TypeTreeReader.Get(c, "dimension")) & 0xF);
                 if (cs[i].dim > 0 && cs[i].stream > maxStream) maxStream = cs[i].stream;
             }
-            var sOff = new long[maxStream + 1];
-            var sStride = new int[maxStream + 1];
+            var streamStart = new long[maxStream + 1];
+            var streamStride = new int[maxStream + 1];
             for (int s = 0; s <= maxStream; s++)
                 for (int i = 0; i < nch; i++)
-                    if (cs[i].stream == s && cs[i].dim > 0) sStride[s] += cs[i].dim * FormatSize(cs[i].format);
+                    if (cs[i].stream == s && cs[i].dim > 0) streamStride[s] += cs[i].dim * FormatSize(cs[i].format);
             long acc = 0;
-            for (int s = 0; s <= maxStream; s++) { sOff[s] = acc; acc += (long)vcount * sStride[s]; acc = (acc + 15) & ~15L; }
+            for (int s = 0; s <= maxStream; s++) { streamStart[s] = acc; acc += (long)vcount * streamStride[s]; acc = (acc + 15) & ~15L; }
 
             float[] ReadChannel(int ci, out int dim)
             {
                 dim = 0;
                 if (ci >= nch) return null;
-                var (stream, offset, format, d2) = cs[ci];
-                if (d2 == 0) return null;
-                dim = d2;
-                int c2 = FormatSize(format);
-                if (c2 <= 0) return null;
-                var outv = new float[vcount * d2];
-                long baseOff = sOff[stream] + offset;
-                int stride = sStride[stream];
+                var (stream, offset, format, channelDim) = cs[ci];
+                if (channelDim == 0) return null;
+                dim = channelDim;
+                int compSize = FormatSize(format);
+                if (compSize <= 0) return null;
+                var outv = new float[vcount * channelDim];
+                long baseOff = streamStart[stream] + offset;
+                int stride = streamStride[stream];
                 for (int v = 0; v < vcount; v++)
                 {
                     long p = baseOff + (long)v * stride;
-                    if (p + d2 * c2 > data.Length) return null;
-                    for (int k = 0; k < d2; k++)
-                        outv[v * d2 + k] = ReadComp(data, (int)(p + k * c2), format);
+                    if (p + channelDim * compSize > data.Length) return null;
+                    for (int k = 0; k < channelDim; k++)
+                        outv[v * channelDim + k] = ReadComp(data, (int)(p + k * compSize), format);
                 }
                 return outv;
             }
 
             // 채널 순서: 0 정점, 1 법선, 2 탄젠트, 3 색, 4 UV0, 5 UV1.
-            var fp = ReadChannel(0, out int pd);
+            var fp = ReadChannel(UnityApi.AttrPosition, out int pd);
             if (fp == null || pd < 3) { why = "위치 채널 없음"; return null; }
             d.Pos = new V3[vcount];
             for (int i = 0; i < vcount; i++) d.Pos[i] = new V3(fp[i * pd], fp[i * pd + 1], fp[i * pd + 2]);
-            var fn = ReadChannel(1, out int nd);
+            var fn = ReadChannel(UnityApi.AttrNormal, out int nd);
             if (fn != null && nd >= 3) { d.Nrm = new V3[vcount]; for (int i = 0; i < vcount; i++) d.Nrm[i] = new V3(fn[i * nd], fn[i * nd + 1], fn[i * nd + 2]); }
-            var ft = ReadChannel(2, out int td);
+            var ft = ReadChannel(UnityApi.AttrTangent, out int td);
             if (ft != null && td >= 4) { d.Tan = new V4[vcount]; for (int i = 0; i < vcount; i++) d.Tan[i] = new V4(ft[i * td], ft[i * td + 1], ft[i * td + 2], ft[i * td + 3]); }
-            var fc = ReadChannel(3, out int cd);
+            var fc = ReadChannel(UnityApi.AttrColor, out int cd);
             if (fc != null && cd >= 4) { d.Col = new C4[vcount]; for (int i = 0; i < vcount; i++) d.Col[i] = new C4(fc[i * cd], fc[i * cd + 1], fc[i * cd + 2], fc[i * cd + 3]); }
-            var fu0 = ReadChannel(4, out int u0d);
+            var fu0 = ReadChannel(UnityApi.AttrTexCoord0, out int u0d);
             if (fu0 != null && u0d >= 2) { d.Uv0 = new V2[vcount]; for (int i = 0; i < vcount; i++) d.Uv0[i] = new V2(fu0[i * u0d], fu0[i * u0d + 1]); }
-            var fu1 = ReadChannel(5, out int u1d);
+            var fu1 = ReadChannel(UnityApi.AttrTexCoord1, out int u1d);
             if (fu1 != null && u1d >= 2) { d.Uv1 = new V2[vcount]; for (int i = 0; i < vcount; i++) d.Uv1[i] = new V2(fu1[i * u1d], fu1[i * u1d + 1]); }
 
             // ── 3) 인덱스 ──
             byte[] ib = fields.TryGetValue("m_IndexBuffer", out var ibo) ? ibo as byte[] : null;
             bool i32 = fields.TryGetValue("m_IndexFormat", out var ixf) && TypeTreeReader.L(ixf) == 1;
             if (fields.TryGetValue("m_Use16BitIndices", out var u16)) i32 = TypeTreeReader.L(u16) == 0;
-            var subs2 = fields.TryGetValue("m_SubMeshes", out var smo) ? smo as List<object> : null;
-            if (ib == null || subs2 == null) { why = "인덱스 없음"; return null; }
+            var subMeshes = fields.TryGetValue("m_SubMeshes", out var smo) ? smo as List<object> : null;
+            if (ib == null || subMeshes == null) { why = "인덱스 없음"; return null; }
             int isz = i32 ? 4 : 2;
             int idxTotal = ib.Length / isz;
-            d.SubTris = new int[subs2.Count][];
+            d.SubTris = new int[subMeshes.Count][];
             int GetIdx(int k, int first, int baseV)
                 => (i32 ? BitConverter.ToInt32(ib, (first + k) * 4) : BitConverter.ToUInt16(ib, (first + k) * 2)) + baseV;
-            for (int s = 0; s < subs2.Count; s++)
+            for (int s = 0; s < subMeshes.Count; s++)
             {
-                var sm = subs2[s];
+                var sm = subMeshes[s];
                 int first = (int)(TypeTreeReader.L(TypeTreeReader.Get(sm, "firstByte")) / isz);
                 int count = (int)TypeTreeReader.L(TypeTreeReader.Get(sm, "indexCount"));
                 int topo = (int)TypeTreeReader.L(TypeTreeReader.Get(sm, "topology")); // 0 삼각형, 2 사각형

@@ -35,13 +35,13 @@ namespace MapDestruction.Assets
             long dataOffset = r.U32();
             if (version < 14 || version > 23) throw new InvalidDataException($"지원하지 않는 직렬화 파일 버전 {version}");
             f.Version = version;
-            bool endian = r.Bool();
+            bool bigEndian = r.Bool();
             r.Skip(3);
             if (version >= 22)
             {
                 r.U32(); r.I64(); dataOffset = r.I64(); r.I64();
             }
-            r.BigEndian = endian;
+            r.BigEndian = bigEndian;
             f.UnityVersion = r.CString(4096);
             r.I32(); // targetPlatform
             f.HasTypeTrees = r.Bool();
@@ -76,7 +76,6 @@ namespace MapDestruction.Assets
                     foreach (var tl in typeList) if (tl.classId == classId) { tree = tl.tree; break; }
                 f.Objects.Add(new ObjInfo { PathId = pathId, Start = start + dataOffset, Size = size, ClassId = classId, Tree = tree });
             }
-            r.BigEndian = endian;
             return f;
         }
 
@@ -98,7 +97,7 @@ namespace MapDestruction.Assets
                 if (version >= 21)
                 {
                     if (isRef) { r.CString(4096); r.CString(4096); r.CString(4096); }
-                    else { int dc = r.I32(); if (dc < 0 || dc > 1 << 20) throw new InvalidDataException("의존 개수 이상"); r.Skip(4L * dc); }
+                    else { int depCount = r.I32(); if (depCount < 0 || depCount > 1 << 20) throw new InvalidDataException("의존 개수 이상"); r.Skip(4L * depCount); }
                 }
             }
             return (classId, tree);

@@ -174,7 +174,6 @@ internal static class TypeTreeReader
                 if (n.IsArrayWrapper)
                 {
                     var arr = n.Children[0];
-                    bool aligned = arr.Aligned;
                     int size = r.I32();
                     if (size < 0 || size > 0x10000000)
                         throw new InvalidDataException($"배열 크기 이상 ({n.Name}: {size})");
@@ -189,7 +188,7 @@ internal static class TypeTreeReader
                         for (int i = 0; i < size; i++) list.Add(Read(elem, r));
                         v = list;
                     }
-                    if (aligned) r.Align(4);
+                    if (arr.Aligned) r.Align(4);
                 }
                 else
                 {
