@@ -25,7 +25,7 @@ namespace MapDestruction.Destruction
         // 대상 하나당 묶음이 이 이상이면 인수하지 않는다.
         private const int MaxGroups = 2500;
 
-        // 단계 인수(§6.9): 큐 진입 중에는 원본 콜라이더가 그대로 맵에 있으므로,
+        // 단계 인수: 큐 진입 중에는 원본 콜라이더가 그대로 맵에 있으므로,
         // 준비됐으면 묶음씩 만들고 마지막 순간에 교체한다(순간 튐/구멍 방지).
         private Prepared _prep;
         private readonly Queue<ChunkedMesh.Group> _buildQueue;
@@ -141,8 +141,8 @@ namespace MapDestruction.Destruction
         public void AbortBuild()
         {
             if (Ready) return;
-            foreach (Piece pz in _groups.Values)
-                if (pz.Go != null) UnityEngine.Object.Destroy(pz.Go);
+            foreach (Piece p in _groups.Values)
+                if (p.Go != null) UnityEngine.Object.Destroy(p.Go);
             _groups.Clear();
             _buildQueue.Clear();
         }
@@ -230,7 +230,7 @@ namespace MapDestruction.Destruction
                 return;
             }
             if (p == null) _groups[g.Key] = p = new Piece();
-            // 백그라운드로 만든 묶음이 있으면 메인스레드에서는 메시 할당/콜라이더 설정만(§6.9).
+            // 백그라운드로 만든 묶음이 있으면 메인스레드에서는 메시 할당/콜라이더 설정만.
             MeshData md = null;
             if (_prep != null && _prep.GroupData.TryGetValue(g.Key, out MeshData pre))
             {

@@ -185,13 +185,13 @@ public static class DebrisSystem
             V3 spread = _rng.InsideSphere() * (craterRadius * 0.45f);
             spread -= n * V3.Dot(spread, n);   // no chunks flying INTO the surface, no mush inside it
             V3 pos = e.Point + n * (s * 0.7f + 0.01f) + spread;
-            float speed = e.Kind == ImpactKind.Bullet ? _rng.Range(3f, 7f) : _rng.Range(ShrinkTime, 4.2f);
-            var vel = n * speed + _rng.InsideSphere() * 1.6f + tangent.Normalized * _rng.Range(0f, ShrinkTime);
+            float speed = e.Kind == ImpactKind.Bullet ? _rng.Range(3f, 7f) : _rng.Range(1.2f, 4.2f);
+            var vel = n * speed + _rng.InsideSphere() * 1.6f + tangent.Normalized * _rng.Range(0f, 1.2f);
             var mesh = prof.Splinters ? _splinters[_rng.Range(0, Variants)] : _rocks[_rng.Range(0, Variants)];
             Material mat = _rng.Value < 0.5f ? pe.Broken : pe.RenderMaterial;
             if (mat is null) mat = pe.RenderMaterial;
             float mass = prof.Density * s * s * s * 0.5f;
-            Activate(Acquire(), mesh, mat, pos, s, mass, vel, Settings.DebrisLifetime * _rng.Range(0.8f, ShrinkTime));
+            Activate(Acquire(), mesh, mat, pos, s, mass, vel, Settings.DebrisLifetime * _rng.Range(0.8f, 1.2f));
         }
     }
 
@@ -252,13 +252,13 @@ public static class DebrisSystem
             UnityApi.MakeProbeLit(mr);
         }
         // Hull = the unmodified original mesh so the fallen piece keeps a sensible convex collider.
-        var mcGo = f.Go.AddComponent<MeshCollider>();
-        mcGo.convex = true;
+        var mc = f.Go.AddComponent<MeshCollider>();
+        mc.convex = true;
         if (hull != null && hull.TriangleCount > 0)
         {
             for (int i = 0; i < hull.Pos.Count; i++) hull.Pos[i] = hull.Pos[i] - c;
             var hm = new Mesh();
-            ColliderTakeover.ApplyMesh(mcGo, ref hm, hull.Pos, hull.Sub[0], "MD_FallenHull");
+            ColliderTakeover.ApplyMesh(mc, ref hm, hull.Pos, hull.Sub[0], "MD_FallenHull");
             f.Meshes.Add(hm);
         }
         var rb = f.Go.AddComponent<Rigidbody>();

@@ -31,7 +31,7 @@ namespace MapDestruction.Destruction {
             // 영역 격자: 충격 중심에서 반경만큼
             float cell = VoxelWorld.Cell;
             int r = Math.Min((int)MathF.Ceiling(radius / cell) + 1,
-                Settings.Tier == 0 ? 14 : 9);
+                Settings.Tier == QualityTier.PC ? 14 : 9);
             Int3 c = Int3.Floor(e.Point / cell);
             int S = 2 * r + 1;
 

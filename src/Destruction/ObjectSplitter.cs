@@ -106,12 +106,12 @@ namespace MapDestruction.Destruction
 
         public static void Clear() => _jobs.Clear();
 
-        // 금간 결과면에 안 닿은 덩어리는 안 떨어진다 — 허공에 떠 있는 게 안 나오게.
-        // 단 결과면 전체가 떠 있으면(가장자리가 아예 없음) 큰 덩어리 하나는 남긴다.
         private static readonly int[] DX = { 1, -1, 0, 0, 0, 0 };
         private static readonly int[] DY = { 0, 0, 1, -1, 0, 0 };
         private static readonly int[] DZ = { 0, 0, 0, 0, 1, -1 };
 
+        // 금간 결과면에 안 닿은 덩어리는 안 떨어진다 — 허공에 떠 있는 게 안 나오게.
+        // 단 결과면 전체가 떠 있으면(가장자리가 아예 없음) 큰 덩어리 하나는 남긴다.
         private static void Run(Job j)
         {
             float cell = VoxelWorld.Cell;
@@ -170,9 +170,9 @@ namespace MapDestruction.Destruction
                     int x = i % nx, y = i / nx % ny, z = i / (nx * ny);
                     for (int d = 0; d < 6; d++)
                     {
-                        int nx2 = x + DX[d], ny2 = y + DY[d], nz2 = z + DZ[d];
-                        if (nx2 < 0 || ny2 < 0 || nz2 < 0 || nx2 >= nx || ny2 >= ny || nz2 >= nz) continue;
-                        int nb = Li(nx2, ny2, nz2);
+                        int x2 = x + DX[d], y2 = y + DY[d], z2 = z + DZ[d];
+                        if (x2 < 0 || y2 < 0 || z2 < 0 || x2 >= nx || y2 >= ny || z2 >= nz) continue;
+                        int nb = Li(x2, y2, z2);
                         if (st[nb] == 1 && island[nb] == 0) { island[nb] = label; q.Enqueue(nb); }
                     }
                 }
@@ -188,12 +188,11 @@ namespace MapDestruction.Destruction
                 components[big] = null;
             }
 
-            int done = 0;
             foreach (var members in components)
             {
                 if (members == null || members.Count < MinPoints) continue;
                 if (!TouchesFlip(members, j.Flipped, g0, nx, ny, nz)) continue;   // 한 장도 안 뒤집힘
-                if (Drop(j, members, st, F, mat, g0, nx, ny, nz)) done++;
+                Drop(j, members, st, F, mat, g0, nx, ny, nz);
             }
         }
 
@@ -283,7 +282,7 @@ namespace MapDestruction.Destruction
             foreach (var t in DestructionManager.RenderTakeovers.ToArray())
             {
                 if (!t.Entry.Box.Intersects(work)) continue;
-                var m = t.SplitOff(Redirect, work);
+                var m = t.SplitOff(OnIsland, work);
                 if (m == null || m.TriangleCount <= 0) continue;
                 pieces.Add((m, t.Materials, t.Original));
             }
@@ -292,7 +291,7 @@ namespace MapDestruction.Destruction
             foreach (var t in DestructionManager.ColliderTakeovers.ToArray())
             {
                 if (!t.Entry.Box.Intersects(work)) continue;
-                t.SplitOff(Redirect, work);
+                t.SplitOff(OnIsland, work);
             }
 
             int InsideSign(V3 p)
@@ -314,7 +313,7 @@ namespace MapDestruction.Destruction
                 return inside > 0 ? 1 : 0;
             }
 
-            bool Redirect(V3 c, V3 n)
+            bool OnIsland(V3 c, V3 n)
             {
                 int side = InsideSign(c - n * (cell * 0.5f));
                 if (side != 0) return side > 0;
@@ -323,17 +322,17 @@ namespace MapDestruction.Destruction
                 int pz = Mathf.RoundToInt(c.z / cell) - g0.Z;
                 for (int s = 1; s <= 4; s++)
                 {
-                    int island0 = 0, body = 0;
+                    int islandCells = 0, body = 0;
                     for (int z = pz - s; z <= pz + s; z++)
                     for (int y = py - s; y <= py + s; y++)
                     for (int x = px - s; x <= px + s; x++)
                     {
                         if (x < 0 || y < 0 || z < 0 || x >= nx || y >= ny || z >= nz) continue;
                         int k = x + nx * (y + ny * z);
-                        if (island[k]) island0++;
+                        if (island[k]) islandCells++;
                         else if (st[k] == 2) body++;
                     }
-                    if (island0 + body > 0) return island0 > body;
+                    if (islandCells + body > 0) return islandCells > body;
                 }
                 return false;
             }
@@ -345,29 +344,29 @@ namespace MapDestruction.Destruction
             int y1 = Mathf.FloorToInt(box.Max.y / cell) + 2;
             int z1 = Mathf.FloorToInt(box.Max.z / cell) + 2;
             int aw = x1 - x0 + 1, ah = y1 - y0 + 1, ad = z1 - z0 + 1;
-            var actual = new float[aw * ah * ad];
-            for (int i = 0; i < actual.Length; i++) actual[i] = cell * 0.5f;
+            var islandField = new float[aw * ah * ad];
+            for (int i = 0; i < islandField.Length; i++) islandField[i] = cell * 0.5f;
             foreach (int i in members)
             {
                 int x = i % nx, y = i / nx % ny, z = i / (nx * ny);
                 int ax = g0.X + x - x0, ay = g0.Y + y - y0, az = g0.Z + z - z0;
                 if (ax < 0 || ay < 0 || az < 0 || ax >= aw || ay >= ah || az >= ad) continue;
-                actual[ax + aw * (ay + ah * az)] = Mathf.Min(F[i], -cell * 0.05f);
+                islandField[ax + aw * (ay + ah * az)] = Mathf.Min(F[i], -cell * 0.05f);
             }
-            var island2 = SurfaceNets.Build(actual, aw, ah, ad,
+            var islandMesh = SurfaceNets.Build(islandField, aw, ah, ad,
                 new V3(x0, y0, z0) * cell, cell, uvScale: 1f);
 
             byte dominant = 0;
             int dominantCount = -1;
             foreach (var kv in tally)
                 if (kv.Value > dominantCount) { dominantCount = kv.Value; dominant = kv.Key; }
-            var profile = MaterialPalette.Get(dominant);
+            var entry = MaterialPalette.Get(dominant);
 
-            if (profile?.Broken != null)
+            if (entry?.Broken != null)
             {
-                var fragment = island2.SplitOffCopy((c, n) => VoxelWorld.SampleErosion(c) > 0.01f);
+                var fragment = islandMesh.SplitOffCopy((c, n) => VoxelWorld.SampleErosion(c) > 0.01f);
                 if (fragment != null && fragment.TriangleCount > 0)
-                    pieces.Add((fragment, new[] { profile.Broken }, null));
+                    pieces.Add((fragment, new[] { entry.Broken }, null));
             }
 
             dirty = new HashSet<Int3>();
@@ -386,12 +385,12 @@ namespace MapDestruction.Destruction
             }
             DestructionManager.MarkDirty(dirty);
 
-            float density = profile?.Profile?.Density ?? 1500f;
+            float density = entry?.Profile?.Density ?? 1500f;
             float mass = members.Count * cell * cell * cell * density;
-            bool ok = DebrisSystem.SpawnFallen(pieces, island2, mass, j.Push * 0.5f);
+            bool ok = DebrisSystem.SpawnFallen(pieces, islandMesh, mass, j.Push * 0.5f);
             Log.Msg($"[쓰러짐] '{SafeName(j.Target.Original)}' 의 끊어진 부분이 떨어짐" +
                     $" (격자점 {members.Count}개, 약 {mass:0}kg)" + (ok ? "" : " — 조각 생성 실패"));
-            if (ok && profile != null) SoundBank.PlayChunkFall(box.Center, profile.Profile);
+            if (ok && entry != null) SoundBank.PlayChunkFall(box.Center, entry.Profile);
             return ok;
         }
 

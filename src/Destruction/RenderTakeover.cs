@@ -206,7 +206,7 @@ namespace MapDestruction.Destruction
                     fail = $"재질이 여러 개인 복잡한 물체({src.Length}개)";
                     return null;
                 }
-            var bounds0 = e.Box;
+            var bounds = e.Box;
             int max = Settings.ProxyMaxTriangles.Value;
             if (max > 0)
             {
@@ -214,11 +214,10 @@ namespace MapDestruction.Destruction
                 if (tri < 0) { fail = "원본이 얼마나 복잡한지 확인 불가"; return null; }
                 if (tri > max) { fail = $"원본이 복잡함(삼각형 {tri}개{(est ? " 추정" : "")} > 한도 {max})"; return null; }
             }
-            var s0 = bounds0.Size;
             // 가까운 충돌체를 모은 뒤, 중심이 조금 넓힌 바운드 안에 드는 삼각형만 쓴다.
-            var containBox = bounds0.Expanded(System.MathF.Max(0.03f, s0.Mag * 0.01f));
+            var containBox = bounds.Expanded(MathF.Max(0.03f, bounds.Size.Mag * 0.01f));
             var nearby = new List<StaticIndex.ColliderEntry>();
-            StaticIndex.QueryColliders(bounds0.Expanded(0.05f), nearby);
+            StaticIndex.QueryColliders(bounds.Expanded(0.05f), nearby);
 
             // 충돌체 삼각형은 월드 좌표 — UV/탄젠트 계산에 렌더러 로컬 변환을 쓴다.
             Mat4 worldToLocal, localToWorld;
@@ -236,7 +235,7 @@ namespace MapDestruction.Destruction
             var pm = new MeshData(1, true, true, true, false, false);
             foreach (var ce in nearby)
             {
-                if (ce.Collider == null || !BelongsTo(ce.Box, bounds0)) continue;
+                if (ce.Collider == null || !BelongsTo(ce.Box, bounds)) continue;
                 var d = MeshReader.ReadCollider(ce.Collider, ce.Box, out _);
                 if (d == null) continue;
                 var t = d.Sub[0];
@@ -258,12 +257,12 @@ namespace MapDestruction.Destruction
             // 모양 검사: 모은 면의 바운드를 원본 바운드와 비교.
             // 어긋난 것(잘못 귀속됐거나 실제와 다른 충돌체)은 인수하지 않음
             var got = pm.ComputeBounds();
-            if (!ShapeMatches(got, bounds0, out var why))
+            if (!ShapeMatches(got, bounds, out var why))
             {
                 fail = "충돌체 모양이 외형과 다름 — " + why;
                 return null;
             }
-            var cm = new ChunkedMesh(pm, VoxelWorld.ChunkWorld, 8, Settings.MaxTakeoverTriangles.Value);
+            var cm = new ChunkedMesh(pm, VoxelWorld.ChunkWorld, Settings.GroupChunks, Settings.MaxTakeoverTriangles.Value);
             if (cm.Overflow || cm.GroupCount > MaxGroups) { fail = "대체 외형이 너무 큼"; return null; }
             return cm;
         }
@@ -297,8 +296,8 @@ namespace MapDestruction.Destruction
             why = null;
             if (got.IsEmpty) { why = "면이 없음"; return false; }
             var es = exp.Size;
-            float ref_ = MathF.Max(es.x, MathF.Max(es.y, es.z));
-            float tol = 0.05f + 0.01f * ref_; // 5cm + 1%
+            float longest = MathF.Max(es.x, MathF.Max(es.y, es.z));
+            float tol = 0.05f + 0.01f * longest; // 5cm + 1%
             for (int i = 0; i < 3; i++)
             {
                 float d = MathF.Max(MathF.Abs(got.Min[i] - exp.Min[i]), MathF.Abs(got.Max[i] - exp.Max[i]));
@@ -341,11 +340,11 @@ namespace MapDestruction.Destruction
             if (tw.SqrMag < 0.5f) tw = V3.Cross(wn, new V3(0, 1, 0)).Normalized;
             float sg = V3.Dot(V3.Cross(wn, tw), vW) >= 0 ? 1 : -1; // 탄젠트 w = 바이탄젠트 부호
 
-            Span<V3> wv2 = stackalloc V3[] { a, b, c };
+            Span<V3> wv = stackalloc V3[] { a, b, c };
             Span<V3> lv = stackalloc V3[] { pa, pb, pc };
             for (int i = 0; i < 3; i++)
             {
-                md.Pos.Add(wv2[i]);
+                md.Pos.Add(wv[i]);
                 md.Nrm.Add(wn);
                 md.Tan.Add(new V4(tw.x, tw.y, tw.z, sg));
                 md.Uv0.Add(new V2(V3.Dot(lv[i], u), V3.Dot(lv[i], w)));
@@ -362,7 +361,7 @@ namespace MapDestruction.Destruction
         /// </summary>
         internal static int GroupChunksFor(Box3 b)
         {
-            int def = 8;
+            int def = Settings.GroupChunks;
             if (b.IsEmpty) return def;
             var s = b.Size;
             float ext = MathF.Max(s.x, MathF.Max(s.y, s.z));
@@ -428,11 +427,11 @@ namespace MapDestruction.Destruction
                 triangles += g.TriangleCount;
                 box.Encapsulate(g.Box);
             }
-            foreach (var kv in _chunks.Values)
+            foreach (var cp in _chunks.Values)
             {
-                if (kv.Base == null || kv.Base.TriangleCount == 0) continue;
+                if (cp.Base == null || cp.Base.TriangleCount == 0) continue;
                 // 떼어낸 청크는 변형된 모양으로 센다
-                var surface = SurfaceDeformer.Apply(kv.Base, render: false);
+                var surface = SurfaceDeformer.Apply(cp.Base, render: false);
                 if (surface == null || surface.TriangleCount == 0) continue;
                 triangles += surface.TriangleCount;
                 box.Encapsulate(surface.ComputeBounds());
@@ -517,8 +516,7 @@ namespace MapDestruction.Destruction
                 _prep.GroupData.Remove(g.Key);
             }
             mesh ??= _cm.Src.Extract(g.Sub);
-            bool fresh = gp.Go == null;
-            if (fresh) gp.Go = CreatePiece("MD_R_" + _name, out gp.Mf);
+            if (gp.Go == null) gp.Go = CreatePiece("MD_R_" + _name, out gp.Mf);
             gp.Mesh = mesh.ToUnityMesh(gp.Mesh, "MD_R_" + _name);
             gp.Mf!.sharedMesh = gp.Mesh;
             gp.Go.SetActive(true);

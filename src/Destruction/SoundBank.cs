@@ -175,7 +175,7 @@ public static class SoundBank
         return null;
     }
 
-    private static bool Throttle()
+    private static bool TakePlaySlot()
     {
         float now = Time.time;
         if (now < _nextAllowed) return false;
@@ -216,7 +216,7 @@ public static class SoundBank
     /// <summary>큰 쪼개짐. 재료에 맞는 소리.</summary>
     public static void PlayBreak(V3 pos, MaterialProfile prof, float amount, ImpactKind kind)
     {
-        if (!Ready() || !Throttle()) return;
+        if (!Ready() || !TakePlaySlot()) return;
         var cat = FromProfile(prof);
         var clip = Pick(_break, _impact, cat);
         float vol = Settings.SoundVolume.Value * (kind == ImpactKind.Bullet ? 0.35f : 0.55f + 0.45f * MathUtil.Clamp01(amount));
@@ -227,7 +227,7 @@ public static class SoundBank
     /// <summary>약한 찌그러짐. 쇠 충돌 소리.</summary>
     public static void PlayDent(V3 pos, float amount)
     {
-        if (!Ready() || !Throttle()) return;
+        if (!Ready() || !TakePlaySlot()) return;
         var clip = Pick(_impact, _break, Cat.Metal);
         Play(clip, pos, Settings.SoundVolume.Value * (0.5f + 0.5f * MathUtil.Clamp01(amount)), _rng.Range(0.8f, 0.95f));
     }
@@ -235,7 +235,7 @@ public static class SoundBank
     /// <summary>조각이 떨어질 때의 묵직한 소리.</summary>
     public static void PlayChunkFall(V3 pos, MaterialProfile? prof)
     {
-        if (!Ready() || !Throttle()) return;
+        if (!Ready() || !TakePlaySlot()) return;
         var clip = Pick(_break, _impact, FromProfile(prof));
         Play(clip, pos, Settings.SoundVolume.Value * 1.1f, _rng.Range(0.7f, 0.82f));
     }

@@ -217,8 +217,7 @@ public static class StaticIndex
             if (!go.activeInHierarchy) return "비활성 오브젝트";
             if (IsOurs(go)) return "모드가 만든 조각";
             if (LayerExcluded(go.layer)) return "제외 레이어(" + LayerMask.LayerToName(go.layer) + ")";
-            string nm = go.name;
-            if (LodRx.IsMatch(nm)) return "LOD1 이상";                  // LOD0만 처리한다
+            if (LodRx.IsMatch(go.name)) return "LOD1 이상";                  // LOD0만 처리한다
             // 하늘 돔처럼 거대한 렌더러는 제외
             var sz = Box3.FromBounds(r.bounds).Size;
             if (sz.x > MaxRendererSize || sz.y > MaxRendererSize || sz.z > MaxRendererSize) return "너무 큼(하늘 등)";
@@ -256,17 +255,17 @@ public static class StaticIndex
         var parts = new List<string>();
         try
         {
-            foreach (var rAll in UnityEngine.Object.FindObjectsOfType<Renderer>())
+            foreach (var rend in UnityEngine.Object.FindObjectsOfType<Renderer>())
             {
-                if (rAll == null) continue;
-                Box3 bAll;
-                try { bAll = Box3.FromBounds(rAll.bounds); } catch { continue; }
-                if (!bAll.Intersects(box)) continue;
+                if (rend == null) continue;
+                Box3 rendBox;
+                try { rendBox = Box3.FromBounds(rend.bounds); } catch { continue; }
+                if (!rendBox.Intersects(box)) continue;
 
                 string name;
-                try { name = rAll.gameObject.name; } catch { name = "?"; }
+                try { name = rend.gameObject.name; } catch { name = "?"; }
 
-                var mr = rAll.TryCast<MeshRenderer>();
+                var mr = rend.TryCast<MeshRenderer>();
                 string verdict;
                 if (mr == null) verdict = "MeshRenderer 가 아님(스킨드/파티클 등)";
                 else
