@@ -132,7 +132,7 @@ public static class Chips
     {
         if (dt <= 0f) return;
         dt = MathF.Min(dt, 0.05f);
-        int layer = StaticIndex.MapLayerMask;
+        int mask = StaticIndex.MapLayerMask;
 
         // Flying chips: free-flight ballistics + a scene raycast; on contact with an upward-facing
         // static map surface they settle as rubble, otherwise they bounce off with damping.
@@ -151,7 +151,7 @@ public static class Chips
                 try
                 {
                     if (UnityEngine.Physics.Raycast(c.P.U, (seg / dist).U, out var hit,
-                            dist + c.Size, layer, UnityEngine.QueryTriggerInteraction.Ignore))
+                            dist + c.Size, mask, UnityEngine.QueryTriggerInteraction.Ignore))
                     {
                         V3 n = V3.F(hit.normal);
                         if (hit.rigidbody == null && n.y > 0.35f)
@@ -229,9 +229,9 @@ public static class Chips
             if (c.Mat == null) continue;
             if (!mds.TryGetValue(c.Mat, out var md))
             {
-                var fb0 = new FxBatch(c.Mat, name, true, false);
-                batches[c.Mat] = fb0;
-                md = mds[c.Mat] = fb0.Begin();
+                var fb = new FxBatch(c.Mat, name, true, false);
+                batches[c.Mat] = fb;
+                md = mds[c.Mat] = fb.Begin();
             }
             float scale = c.Size;
             if (c.Life - c.Age < 2f && ReferenceEquals(list, _rubble)) // shrink in the last 2 s
@@ -274,21 +274,21 @@ public static class Chips
     /// without it are taken out of the rubble and start falling again.</summary>
     public static void ValidateChunk(Int3 key)
     {
-        int layer = StaticIndex.MapLayerMask;
+        int mask = StaticIndex.MapLayerMask;
         for (int i = _rubble.Count - 1; i >= 0; i--)
         {
             var c = _rubble[i];
             if (!c.Chunk.Equals(key)) continue;
             bool onSurface = false;
             try { onSurface = UnityEngine.Physics.Raycast((c.P + new V3(0, 0.01f, 0)).U, new V3(0, -1, 0).U,
-                out _, c.Size + 0.05f, layer, UnityEngine.QueryTriggerInteraction.Ignore); }
+                out _, c.Size + 0.05f, mask, UnityEngine.QueryTriggerInteraction.Ignore); }
             catch { onSurface = true; }
-            if (!onSurface) { _rubble.RemoveAt(i); rehome(c); _rubbleDirty = true; }
+            if (!onSurface) { _rubble.RemoveAt(i); FallAgain(c); _rubbleDirty = true; }
         }
     }
 
     /// <summary>Rubble whose support was removed restarts a slow fall as a flying chip, if there is room.</summary>
-    private static void rehome(Chip c)
+    private static void FallAgain(Chip c)
     {
         c.V = new V3(0f, -0.5f, 0f);
         c.Age = 0f;

@@ -35,21 +35,21 @@ namespace MapDestruction.Effects
         internal static int Triangles => _batch?.LastTriangles ?? 0;
 
         /// <summary>Cracks don't form on soft materials (dirt/sand/gravel/soil).</summary>
-        static bool Cracks_(MaterialProfile p) => p == MaterialProfiles.Concrete || p == MaterialProfiles.Brick || p == MaterialProfiles.Rock || p == MaterialProfiles.Plaster || p == MaterialProfiles.Default;
+        static bool CanCrack(MaterialProfile p) => p == MaterialProfiles.Concrete || p == MaterialProfiles.Brick || p == MaterialProfiles.Rock || p == MaterialProfiles.Plaster || p == MaterialProfiles.Default;
 
         public static void Spawn(in ImpactEvent e, MaterialProfile prof, float craterRadius, float strength)
         {
-            if (!Core.Settings.FxCracks.Value || !FxAssets.Ready || FxAssets.Crack == null || !Cracks_(prof)) return;
+            if (!Core.Settings.FxCracks.Value || !FxAssets.Ready || FxAssets.Crack == null || !CanCrack(prof)) return;
             if (e.Kind == ImpactKind.Bullet && strength < 0.3f && _rng.Value < 0.5f) return;   // small ballistic nips rarely leave a visible scar
             V3 n = e.Normal; if (n.SqrMag < 0.5f) return;     // degenerate contact normal → skip
-            V3 c2 = e.Point;
-            for (float i = 0f; i <= 0.6f; i += 0.02f)          // nudge onto the surface (along the inward normal) in case the contact point is a hair proud
-                if (VoxelWorld.SampleSdf0(e.Point + n * i, 1f) >= 0f) { c2 = e.Point + n * i; break; }
+            V3 center = e.Point;
+            for (float i = 0f; i <= 0.6f; i += 0.02f)          // nudge out onto the surface (along the normal) in case the contact point lies a hair inside
+                if (VoxelWorld.SampleSdf0(e.Point + n * i, 1f) >= 0f) { center = e.Point + n * i; break; }
             float target = MathUtil.Clamp(craterRadius * (3.2f + 3f * strength), 0.18f, 1.3f);
             for (int i = 0; i < _list.Count; i++)             // merge into a nearby decal instead of stacking identical ones
             {
-                var d = _list[i]; V3 dd = d.C - c2;
-                if (dd.Mag < d.Size * 0.35f && V3.Dot(d.N, n) > 0.8f)
+                var d = _list[i];
+                if ((d.C - center).Mag < d.Size * 0.35f && V3.Dot(d.N, n) > 0.8f)
                 {
                     d.Target = System.MathF.Min(1.6f, System.MathF.Max(d.Target, target) * 1.15f);   // slightly bigger and a touch more pronounced — restarts its growth from "now"
                     d.Age = 0f;
@@ -61,7 +61,7 @@ namespace MapDestruction.Effects
             V3 u = V3.Cross(up, n).Normalized, v = V3.Cross(n, u);
             float ang = _rng.Range(0f, 6.283f), ca = System.MathF.Cos(ang), sa = System.MathF.Sin(ang);
             if (_list.Count >= Max) _list.RemoveAt(0);
-            _list.Add(new Decal { C = c2 + n * 0.004f, N = n, U = u * ca + v * sa, V = v * ca - u * sa, Size = 0f, Target = target, Variant = _rng.Range(0, FxAssets.CrackVariants), Chunk = VoxelWorld.ChunkKeyOf(c2) });
+            _list.Add(new Decal { C = center + n * 0.004f, N = n, U = u * ca + v * sa, V = v * ca - u * sa, Size = 0f, Target = target, Variant = _rng.Range(0, FxAssets.CrackVariants), Chunk = VoxelWorld.ChunkKeyOf(center) });
             _dirty = _animating = true;
         }
 
@@ -103,28 +103,28 @@ namespace MapDestruction.Effects
                 float u0 = d.Variant * uinv;
                 float u1 = u0 + uinv;
                 // white modulate colour so the atlas's charcoal crack lines draw as-is
-                FxBatch.Quad(md, d.C - du - dv, d.C + du - dv, d.C + du + dv, d.C - du + dv, d.N, u0, 0f, u1, 1f, new C4(1f, 1f, 1f, 1f));
+                FxBatch.Quad(md, d.C - du - dv, d.C + du - dv, d.C + du + dv, d.C - du + dv, d.N, u0, 0f, u1, 1f, C4.White);
             }
             _batch.End();
         }
 
-        /// <summary>Called from the remesh path: drop decals on this chunk whose surface is now interior-ish, i.e. most of their probe points are inside solid.</summary>
+        /// <summary>Called from the remesh path: drop decals on this chunk whose surface was carved away, i.e. most of their probe points are no longer solid.</summary>
         public static void ValidateChunk(Int3 key)
         {
             for (int i = _list.Count - 1; i >= 0; i--)
             {
                 var d = _list[i];
                 if (!d.Chunk.Equals(key)) continue;
-                int inside = 0, n = 0;
+                int carved = 0, n = 0;
                 for (int k = 0; k < 8; k++)
                 {
                     float ang = k * 0.785f;
                     V3 p = d.C + (d.U * System.MathF.Cos(ang) + d.V * System.MathF.Sin(ang)) * (d.Target * 0.7f) - d.N * 0.03f;
                     float base0 = VoxelWorld.SampleSdf0(p, -1f), er = VoxelWorld.SampleErosion(p);
                     n++;
-                    if (base0 + er > 0f) inside++;
+                    if (base0 + er > 0f) carved++;
                 }
-                if (inside * 2 > n) { _list.RemoveAt(i); _dirty = true; }
+                if (carved * 2 > n) { _list.RemoveAt(i); _dirty = true; }
             }
         }
 

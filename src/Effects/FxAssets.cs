@@ -108,8 +108,8 @@ namespace MapDestruction.Effects
                     float u = (x + 0.5f) / n, v = (y + 0.5f) / n;
                     float cov = 0f; for (int i = 0; i < bumps.Length; i++)
                     {
-                        float dx = (u - bumps[i].Item1) / bumps[i].Item3, dz = (v - bumps[i].Item2) / bumps[i].Item3;
-                        float r = 1f - (dx * dx + dz * dz); if (r > 0) cov += r * r;
+                        float dx = (u - bumps[i].Item1) / bumps[i].Item3, dy = (v - bumps[i].Item2) / bumps[i].Item3;
+                        float r = 1f - (dx * dx + dy * dy); if (r > 0) cov += r * r;
                     }
                     float vig = System.MathF.Max(0f, 1f - (System.MathF.Pow((u - 0.5f) * 2f, 2f) + System.MathF.Pow((v - 0.5f) * 2f, 2f)));
                     float a = MathUtil.Clamp01(cov * 0.55f) * vig;
@@ -123,8 +123,8 @@ namespace MapDestruction.Effects
             var p = new Color32[n * n];
             for (int y = 0; y < n; y++) for (int x = 0; x < n; x++)
                 {
-                    float dx = (x + 0.5f) / n * 2f - 1f, dz = (y + 0.5f) / n * 2f - 1f;
-                    float r = System.MathF.Sqrt(dx * dx + dz * dz);
+                    float dx = (x + 0.5f) / n * 2f - 1f, dy = (y + 0.5f) / n * 2f - 1f;
+                    float r = System.MathF.Sqrt(dx * dx + dy * dy);
                     float a = MathUtil.Clamp01(1f - r); a = a * a;
                     p[y * n + x] = W((byte)(a * 255));
                 }
@@ -139,26 +139,26 @@ namespace MapDestruction.Effects
         static Texture2D CrackTexture(int n)
         {
             // CRACK ATLAS = CrackVariants cells wide (n px each) × 1 cell tall. Each decal samples one cell via its u-offset (Variant * 1/CrackVariants).
-            int w = n * FxAssets.CrackVariants, h = n;
+            int w = n * CrackVariants, h = n;
             var a = new float[w * h];
-            for (int vi = 0; vi < FxAssets.CrackVariants; vi++)
+            for (int vi = 0; vi < CrackVariants; vi++)
             {
                 var rng = new Rng((uint)(4242 + vi * 977));
                 int ox = vi * n;
                 // rays spread evenly around the cell with a little angular jitter
-                int lobes = 6 + rng.Range(0, 4);
-                var caps = new float[lobes];
-                for (int c = 0; c < lobes; c++)
+                int rayCount = 6 + rng.Range(0, 4);
+                var rayAngles = new float[rayCount];
+                for (int c = 0; c < rayCount; c++)
                 {
-                    caps[c] = (c + rng.Range(-0.35f, 0.35f)) / lobes * System.MathF.PI * 2f;
-                    DrawCrack(a, w, n, ox, caps[c], r0: 0.15f, r1: 0.15f + rng.Range(0.24f, 0.36f), width: 2.1f, rng: rng, depth: 0);
+                    rayAngles[c] = (c + rng.Range(-0.35f, 0.35f)) / rayCount * System.MathF.PI * 2f;
+                    DrawCrack(a, w, n, ox, rayAngles[c], r0: 0.15f, r1: 0.15f + rng.Range(0.24f, 0.36f), width: 2.1f, rng: rng, depth: 0);
                 }
                 // some arc segments between neighbouring rays (read as ring fractures)
-                for (int c = 0; c < lobes; c++)
+                for (int c = 0; c < rayCount; c++)
                 {
                     if (rng.Value < 0.45f) continue;
                     float rr = rng.Range(0.22f, 0.32f);
-                    float a0 = caps[c], a1 = caps[(c + 1) % lobes];
+                    float a0 = rayAngles[c], a1 = rayAngles[(c + 1) % rayCount];
                     if (a1 < a0) a1 += 2f * System.MathF.PI;
                     int segs = 5 + rng.Range(0, 4);
                     for (int s = 0; s < segs; s++)

@@ -16,7 +16,7 @@ namespace MapDestruction.Effects
             if (!Settings.Haptics.Value || e.Kind == ImpactKind.Bullet) return;
             try
             {
-                bool left = Pick(e.Point, out float dist);
+                bool left = LeftHandIsNearer(e.Point, out float dist);
                 if (dist > 1.6f) return;                       // too far from either hand
                 float now = Time.time;
                 if (left ? now < _nextL : now < _nextR) return;
@@ -30,7 +30,7 @@ namespace MapDestruction.Effects
             catch { }
         }
 
-        private static bool Pick(V3 p, out float dist)
+        private static bool LeftHandIsNearer(V3 p, out float dist)
         {
             float dl = float.MaxValue, dr = float.MaxValue;
             try { var h = Player.LeftHand; if (h != null) dl = (V3.F(h.transform.position) - p).Mag; } catch { }

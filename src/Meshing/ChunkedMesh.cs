@@ -24,7 +24,7 @@ public sealed class ChunkedMesh
     {
         public List<int>[] Tris;
         public bool Detached;
-        public Group G;
+        public Group Group;
     }
 
     public MeshData Src { get; }
@@ -55,7 +55,7 @@ public sealed class ChunkedMesh
                 {
                     var gk = new Int3(Int3.FloorDiv(k.X, groupChunks), Int3.FloorDiv(k.Y, groupChunks), Int3.FloorDiv(k.Z, groupChunks));
                     if (!groups.TryGetValue(gk, out var g)) { groups[gk] = g = new Group(gk, m.Sub.Length); Groups.Add(g); }
-                    _chunks[k] = c = new Chunk { Tris = NewSubs(m.Sub.Length), G = g };
+                    _chunks[k] = c = new Chunk { Tris = NewSubs(m.Sub.Length), Group = g };
                     g.Chunks.Add(c);
                 }
                 c.Tris[s].Add(tris[t]); c.Tris[s].Add(tris[t + 1]); c.Tris[s].Add(tris[t + 2]);
@@ -163,8 +163,8 @@ public sealed class ChunkedMesh
         touched = null;
         if (!_chunks.TryGetValue(chunk, out var c) || c.Detached) return null;
         c.Detached = true;
-        touched = c.G;
-        Refresh(c.G);
+        touched = c.Group;
+        Refresh(c.Group);
         return Src.Extract(c.Tris);
     }
 
@@ -205,7 +205,7 @@ public sealed class ChunkedMesh
                 }
                 c.Tris[s] = keep;
             }
-            if (any && !changed.Contains(c.G)) changed.Add(c.G);
+            if (any && !changed.Contains(c.Group)) changed.Add(c.Group);
         }
         foreach (var g in changed)
         {

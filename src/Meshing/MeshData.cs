@@ -132,11 +132,11 @@ namespace MapDestruction.Meshing
         {
             float max2 = maxEdge * maxEdge;
             Dictionary<long, int> mid = new Dictionary<long, int>();
-            Func<int, int, int> midFn = (a, y) =>
+            Func<int, int, int> midFn = (a, b) =>
             {
-                long k = EdgeKey(a, y);
+                long k = EdgeKey(a, b);
                 int id;
-                if (!mid.TryGetValue(k, out id)) { id = LerpVertex(this, a, y, 0.5f); mid[k] = id; }
+                if (!mid.TryGetValue(k, out id)) { id = LerpVertex(this, a, b, 0.5f); mid[k] = id; }
                 return id;
             };
             // should this edge be refined? long AND close to a break

@@ -45,8 +45,7 @@ public static class MeshReader
         else xf = Mat4.F(r.transform.localToWorldMatrix);
         // 정적 배칭된 렌더러의 subMeshCount는 원본 전체의 서브메시 수라서 같은 원본을 쓰는 다른 렌더러의
         // 범위까지 포함한다. 우리 범위는 [subStart, 렌더러 실제 재질 수]로 좁힌다.
-        int totalSubs = mesh.subMeshCount;
-        int subCount = System.Math.Min(matCount, totalSubs - subStart);
+        int subCount = System.Math.Min(matCount, mesh.subMeshCount - subStart);
         if (subCount <= 0) { fail = "서브메시 범위 오류"; return null; }
 
         LastDeferred = null;
@@ -116,7 +115,7 @@ public static class MeshReader
         if (Settings.MeshInfoQueries.Value)
         {
             string n = "?"; try { n = mesh.name; } catch { }
-            GpuGuard.Begin("meshinfo", n);
+            GpuGuard.Begin(GpuGuard.MeshInfo, n);
             try
             {
                 long tri = 0; bool ok = true;
@@ -225,9 +224,8 @@ public static class MeshReader
         LastPendingIndex = false;
         LastSource = null;
         _deferRaw = null;
-        int ro = UnityApi.IsReadable(mesh);
         MeshData? md = null;
-        if (ro != 0) md = ReadCpu(mesh, subStart, subCount, attrs);
+        if (UnityApi.IsReadable(mesh) != 0) md = ReadCpu(mesh, subStart, subCount, attrs);
         if (md != null) { LastSource = "CPU"; return md; }
 
         md = ReadFromBundle(mesh, subStart, subCount, attrs, xf, world, expect, out string? bundleFail, out bool pending);
@@ -245,7 +243,7 @@ public static class MeshReader
             return null;
         }
         string gname = "?"; try { gname = mesh.name; } catch { }
-        GpuGuard.Begin("gpu", gname);
+        GpuGuard.Begin(GpuGuard.Gpu, gname);
         try { md = ReadGpu(mesh, subStart, subCount, attrs); }
         finally { GpuGuard.End(); }
         if (md != null) LastSource = "GPU";
@@ -461,7 +459,7 @@ public static class MeshReader
         LastGpuWhy = null;
         try
         {
-            // 1) 서브메시 범위 + 필요한 정점 속성의 스트림/오프셋
+            // 서브메시 범위 + 필요한 정점 속성의 스트림/오프셋
             var subs = new UnityApi.SubMeshInfo[subCount];
             for (int s = 0; s < subCount; s++)
             {
@@ -585,12 +583,12 @@ public static class MeshReader
         {
             switch (l.Format)
             {
-                case 0: tmp[i] = System.BitConverter.ToSingle(bytes!, o + i * 4); break;
-                case 1: tmp[i] = HalfToFloat(System.BitConverter.ToUInt16(bytes!, o + i * 2)); break;
-                case 2: tmp[i] = bytes![o + i] / 255f; break;                                 // 색/UV
-                case 3: tmp[i] = System.MathF.Max((sbyte)bytes![o + i] / 127f, -1f); break; // 법선/접선
-                case 4: tmp[i] = System.BitConverter.ToUInt16(bytes!, o + i * 2) / 65535f; break;
-                case 5: tmp[i] = System.MathF.Max(System.BitConverter.ToInt16(bytes!, o + i * 2) / 32767f, -1f); break;
+                case UnityApi.FmtFloat32: tmp[i] = System.BitConverter.ToSingle(bytes!, o + i * 4); break;
+                case UnityApi.FmtFloat16: tmp[i] = HalfToFloat(System.BitConverter.ToUInt16(bytes!, o + i * 2)); break;
+                case UnityApi.FmtUNorm8: tmp[i] = bytes![o + i] / 255f; break;                                 // 색/UV
+                case UnityApi.FmtSNorm8: tmp[i] = System.MathF.Max((sbyte)bytes![o + i] / 127f, -1f); break; // 법선/접선
+                case UnityApi.FmtUNorm16: tmp[i] = System.BitConverter.ToUInt16(bytes!, o + i * 2) / 65535f; break;
+                case UnityApi.FmtSNorm16: tmp[i] = System.MathF.Max(System.BitConverter.ToInt16(bytes!, o + i * 2) / 32767f, -1f); break;
                 default: tmp[i] = 0; break;
             }
         }
@@ -698,10 +696,10 @@ public static class MeshReader
     {
         axis = System.Math.Clamp(axis, 0, 2);
         int a1 = (axis + 1) % 3, a2 = (axis + 2) % 3;
-        float la = System.MathF.Abs(lossy[axis]);
-        float lo = System.MathF.Max(System.MathF.Abs(lossy[a1]), System.MathF.Abs(lossy[a2]));
-        float r = radius * lo;
-        float halfCyl = System.MathF.Max(height * la * 0.5f - r, 0f);
+        float axisScale = System.MathF.Abs(lossy[axis]);
+        float crossScale = System.MathF.Max(System.MathF.Abs(lossy[a1]), System.MathF.Abs(lossy[a2]));
+        float r = radius * crossScale;
+        float halfCyl = System.MathF.Max(height * axisScale * 0.5f - r, 0f);
         V3 worldCenter = xf.Point(center);
         V3 axisDir = xf.Vector(V3.Axis(axis)).Normalized;
         V3 r1 = xf.Vector(V3.Axis(a1)).Normalized;
@@ -710,7 +708,7 @@ public static class MeshReader
         var md = new MeshData(1, false, false, false, false, false);
 
         const int seg = 16; const int rings = 4;
-        var cap = new List<int>();
+        var ringStart = new List<int>();
         for (int hemisphere = 0; hemisphere < 2; hemisphere++)
         {
             for (int ring = 0; ring <= rings; ring++)
@@ -718,7 +716,7 @@ public static class MeshReader
                 float u = (hemisphere == 0 ? ring : (rings - ring)) * MathF.PI / 2f / rings;
                 float y = MathF.Cos(u) * r * (hemisphere == 0 ? 1f : -1f) + (hemisphere == 0 ? halfCyl : -halfCyl);
                 float rr = MathF.Sin(u) * r;
-                cap.Add(md.Pos.Count);
+                ringStart.Add(md.Pos.Count);
                 for (int i = 0; i < seg; i++)
                 {
                     float th = i * MathF.PI * 2f / seg;
@@ -727,12 +725,12 @@ public static class MeshReader
             }
         }
         var tris = md.Sub[0];
-        for (int ring = 0; ring + 1 < cap.Count; ring++)
+        for (int ring = 0; ring + 1 < ringStart.Count; ring++)
         {
             for (int i = 0; i < seg; i++)
             {
-                int a = cap[ring] + i, b = cap[ring] + (i + 1) % seg;
-                int c = cap[ring + 1] + i, d = cap[ring + 1] + (i + 1) % seg;
+                int a = ringStart[ring] + i, b = ringStart[ring] + (i + 1) % seg;
+                int c = ringStart[ring + 1] + i, d = ringStart[ring + 1] + (i + 1) % seg;
                 tris.Add(a); tris.Add(c); tris.Add(b);
                 tris.Add(b); tris.Add(c); tris.Add(d);
             }

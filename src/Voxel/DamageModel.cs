@@ -108,7 +108,7 @@ namespace MapDestruction.Voxel
             float cell = VoxelWorld.Cell;
             float R = MathF.Max(CraterRadius(e, hitProf), cell * 0.75f);
             float Rd = R * 1.6f;                       // 소성 일그러짐 반경
-            float R2 = InfluenceRadius(e, hitProf);    // 영향 반경(=AABB) 밖은 계산하지 않는다.
+            float Rinf = InfluenceRadius(e, hitProf);  // 영향 반경(=AABB) 밖은 계산하지 않는다.
             var p = e.Point;
             var kickDir = (-e.Normal * 0.6f + e.Direction * 0.4f).Normalized;
             if (kickDir.SqrMag < 0.5f) kickDir = -e.Normal;
@@ -123,15 +123,15 @@ namespace MapDestruction.Voxel
                 var ch = VoxelWorld.Get(k);
                 if (ch == null || !ch.Voxelized) continue;
                 bool chunkChanged = false;
-                int mnx = 16, mny = 16, mnz = 16, mxx = 0, mxy = 0, mxz = 0;
+                int mnx = VoxelChunk.N, mny = VoxelChunk.N, mnz = VoxelChunk.N, mxx = 0, mxy = 0, mxz = 0;
 
                 // 이 청크 안에서 영향을 받을 수 있는 복셀 창(AABB 교차)만 순회
-                int x0 = Math.Max(0, (int)MathF.Floor((p.x - R2 - ch.Origin.x) / cell));
-                int y0 = Math.Max(0, (int)MathF.Floor((p.y - R2 - ch.Origin.y) / cell));
-                int z0 = Math.Max(0, (int)MathF.Floor((p.z - R2 - ch.Origin.z) / cell));
-                int x1 = Math.Min(16, (int)MathF.Ceiling((p.x + R2 - ch.Origin.x) / cell));
-                int y1 = Math.Min(16, (int)MathF.Ceiling((p.y + R2 - ch.Origin.y) / cell));
-                int z1 = Math.Min(16, (int)MathF.Ceiling((p.z + R2 - ch.Origin.z) / cell));
+                int x0 = Math.Max(0, (int)MathF.Floor((p.x - Rinf - ch.Origin.x) / cell));
+                int y0 = Math.Max(0, (int)MathF.Floor((p.y - Rinf - ch.Origin.y) / cell));
+                int z0 = Math.Max(0, (int)MathF.Floor((p.z - Rinf - ch.Origin.z) / cell));
+                int x1 = Math.Min(VoxelChunk.N, (int)MathF.Ceiling((p.x + Rinf - ch.Origin.x) / cell));
+                int y1 = Math.Min(VoxelChunk.N, (int)MathF.Ceiling((p.y + Rinf - ch.Origin.y) / cell));
+                int z1 = Math.Min(VoxelChunk.N, (int)MathF.Ceiling((p.z + Rinf - ch.Origin.z) / cell));
 
                 for (int kz = z0; kz <= z1; kz++)
                     for (int jy = y0; jy <= y1; jy++)
@@ -139,7 +139,7 @@ namespace MapDestruction.Voxel
                         {
                             var pos = ch.PointPos(ix, jy, kz);
                             float d = (pos - p).Mag;
-                            if (d >= R2) continue;
+                            if (d >= Rinf) continue;
                             int id = VoxelChunk.Idx(ix, jy, kz);
                             var pm = MaterialPalette.ProfileOf(ch.Mat[id]) ?? hitProf;
                             float E = Units(e, pm);
@@ -183,7 +183,7 @@ namespace MapDestruction.Voxel
                                         VoxelWorld.MarkDamaged(pos);
                                         ExpandBounds(ref mnx, ref mny, ref mnz, ref mxx, ref mxy, ref mxz, ix, jy, kz);
                                         if (wasSolid && !nowSolid && flipped != null)
-                                            flipped.Add(new Int3(k.X * 16 + ix, k.Y * 16 + jy, k.Z * 16 + kz));
+                                            flipped.Add(new Int3(k.X * VoxelChunk.N + ix, k.Y * VoxelChunk.N + jy, k.Z * VoxelChunk.N + kz));
                                     }
                                 }
                             }

@@ -82,10 +82,10 @@ namespace MapDestruction.Voxel
                 profile = MaterialProfiles.TryClassify(names) ?? MaterialProfiles.Default;
             }
 
-            var byte2 = GetOrAdd(profile, renderMat);
+            var index = GetOrAdd(profile, renderMat);
 
-            _byCollider[key] = byte2;
-            var entry = _entries[byte2];
+            _byCollider[key] = index;
+            var entry = _entries[index];
             if (entry.ImpactSource == null)
             {
                 entry.ImpactSource = c.gameObject;
@@ -93,7 +93,7 @@ namespace MapDestruction.Voxel
                 try { entry.PhysicMat = c.sharedMaterial; } catch { }
             }
             Log.Debug($"Palette: '{c.gameObject.name}' → {profile.Name} / {(renderMat != null ? renderMat.name : "(invisible)")}");
-            return byte2;
+            return index;
         }
 
         /// <summary>렌더 재질로 팔레트 항목을 얻는다. 이름 매칭 실패 시 fallback.</summary>

@@ -9,8 +9,8 @@ namespace MapDestruction.Voxel;
 ///
 ///   Sdf0      = the terrain's signed distance field at each point.
 ///   Mat       = material id of that surface.
-///   Damage    = how deep we've carved into this point.
-///   Erosion   = accumulated wear, added onto the field.
+///   Damage    = damage taken at this point, accumulated over hits.
+///   Erosion   = how deep we've carved into this point, added onto the field.
 ///   Disp      = world-space displacement field.
 ///
 /// The editable field is   field(p) = Sdf0(p − Disp(p)) + Erosion(p).
@@ -29,7 +29,7 @@ public sealed class VoxelChunk
     public readonly float[] Erosion = new float[PointCount];
     public readonly V3[] Disp = new V3[PointCount];
 
-    public int Capability = 2;
+    public int Capability = OpMesh.Caps.Full;
 
     public static int Idx(int x, int y, int z) => x + P * (y + P * z);
 

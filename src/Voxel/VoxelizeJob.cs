@@ -102,7 +102,7 @@ namespace MapDestruction.Voxel
                 }
                 float t = Margin + k * cell;
                 bool inside = false;
-                float minAbsB = float.MaxValue;
+                float nearDist = float.MaxValue;
                 byte nearMat = 0;
                 for (int m = 0; m < _intervals.Count; m++)
                 {
@@ -110,11 +110,11 @@ namespace MapDestruction.Voxel
                     if (t >= iv.A && t <= iv.B) inside = true;
                     float dA = System.MathF.Abs(t - iv.A), dB = System.MathF.Abs(t - iv.B);
                     float dd = System.MathF.Min(dA, dB);
-                    if (dd < minAbsB || (t >= iv.A && t <= iv.B && dd <= minAbsB))
-                    { minAbsB = dd; nearMat = iv.Mat; }
+                    if (dd < nearDist || (t >= iv.A && t <= iv.B && dd <= nearDist))
+                    { nearDist = dd; nearMat = iv.Mat; }
                 }
                 _state[i] = (sbyte)(inside ? 1 : 0);
-                _dist[i] = System.MathF.Min(minAbsB, cell * 2f);
+                _dist[i] = System.MathF.Min(nearDist, cell * 2f);
                 _mat[i] = nearMat;
             }
         }
