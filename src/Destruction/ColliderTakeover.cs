@@ -272,11 +272,11 @@ namespace MapDestruction.Destruction
         /// <summary>국소 파괴가 뜯어낼 청크를 묶음에서 빼고 별도 조각으로 만들어 분리 완료로 기록한다.</summary>
         public void Detach(Int3 key)
         {
-            MeshData base_ = _cm.Detach(key, out ChunkedMesh.Group emptied);
-            if (base_ != null)
+            MeshData chunkBase = _cm.Detach(key, out ChunkedMesh.Group emptied);
+            if (chunkBase != null)
             {
-                base_.Sub = new List<int>[] { Merge(base_.Sub) }; // 청크 조각은 서브메시 하나
-                _chunks[key] = new Piece { Base = base_ };
+                chunkBase.Sub = new List<int>[] { Merge(chunkBase.Sub) }; // 청크 조각은 서브메시 하나
+                _chunks[key] = new Piece { Base = chunkBase };
                 RebuildChunk(key);
             }
             if (emptied != null) BuildGroup(emptied);

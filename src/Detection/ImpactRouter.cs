@@ -115,9 +115,7 @@ namespace MapDestruction.Detection
             if (d.SqrMag < 0.5f) d = -n;
 
             // attack.origin이 피격 지점에서 크게 벗어나는 일이 있음
-            Box3 bx = Box3.FromBounds(target.bounds);
-            Box3 exp = bx.Expanded(0.25f);
-            if (!exp.IntersectsSphere(p, 0f))
+            if (!Box3.FromBounds(target.bounds).Expanded(0.25f).IntersectsSphere(p, 0f))
             {
                 Ray ray = new Ray(p.U, d.U);
                 if (!target.Raycast(ray, out RaycastHit rh, 500f)) return;

@@ -186,7 +186,7 @@ namespace MapDestruction.Util
                 var args = new object[ps.Length];
                 args[0] = arr; args[1] = sub;
                 for (int i = 2; i < ps.Length; i++)
-                    args[i] = ps[i].ParameterType == typeof(bool) ? (object)true : (int)0; // 나머지 인수: bool은 true, 그 밖은 0
+                    args[i] = ps[i].ParameterType == typeof(bool) ? (object)true : 0; // 나머지 인수: bool은 true, 그 밖은 0
                 try { mi.Invoke(m, args); return; }
                 catch (Exception e) { WarnOnce("SetTriangles", e); }
             }

@@ -74,15 +74,15 @@ namespace MapDestruction.Voxel
             int b = (a + 1) % 3, c = (a + 2) % 3;
             float cell = Chunk.Cell;
             float len = N * cell + 2f * Margin;
-            var start0 = Chunk.Origin;
-            start0[b] += u * cell;
-            start0[c] += v * cell;
-            start0[a] -= Margin;
+            var start = Chunk.Origin;
+            start[b] += u * cell;
+            start[c] += v * cell;
+            start[a] -= Margin;
             var dir = V3.Axis(a);
 
             _events.Clear();
-            CastPass(start0, dir, len, true);
-            CastPass(start0 + dir * len, -dir, len, false);
+            CastPass(start, dir, len, true);
+            CastPass(start + dir * len, -dir, len, false);
             // 레이캐스트 산출 순서가 보장되지 않으므로 정렬(같은 t 에서는 입장이 퇴장보다 먼저).
             _events.Sort(_cmp);
             BuildIntervals(len);
