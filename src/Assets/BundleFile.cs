@@ -156,7 +156,7 @@ namespace MapDestruction.Assets
                 case 1:
                 {
                     var o = new byte[usize];
-                    Lzma.Decode(c, 0, c.Length, o, usize);
+                    if (Lzma.Decode(c, 0, c.Length, o, usize) != usize) { why = "LZMA 정보 크기 불일치"; return null; }
                     return o;
                 }
                 default: why = "알 수 없는 압축(" + comp + ")"; return null;
@@ -243,7 +243,10 @@ namespace MapDestruction.Assets
             else data = new byte[Math.Max(bl.USize, 1u)];
 
             if ((bl.Flags & 0x3F) == 1)
-                Lzma.Decode(_cbuf, 0, (int)bl.CSize, data, (int)bl.USize);
+            {
+                if (Lzma.Decode(_cbuf, 0, (int)bl.CSize, data, (int)bl.USize) != bl.USize)
+                    throw new InvalidDataException("LZMA 블록 크기 불일치");
+            }
             else if (Lz4.Decode(_cbuf, 0, (int)bl.CSize, data, (int)bl.USize) != bl.USize)
                 throw new InvalidDataException("LZ4 블록 크기 불일치");
 

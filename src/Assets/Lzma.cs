@@ -6,7 +6,7 @@ namespace MapDestruction.Assets
     /// <summary>
     /// LZMA 단일 청크 디코더(몸통만 — 범위 부호화기). 외부 라이브러리 없이 직접 푼다.
     /// 입력 형식: [속성 1바이트][사전 크기 LE 32][압축 스트림...], 출력 크기는 호출자가 이미 알고 있다.
-    /// 드물게 "마커"(루프를 끝내라)가 나올 수 있는데, 이 경우 호출자는 지금까지 나온 만큼만 쓴다.
+    /// 드물게 "마커"(루프를 끝내라)가 나올 수 있는데, 이 경우 지금까지 나온 바이트 수를 돌려주니 호출자가 확인한다.
     /// </summary>
     internal static class Lzma
     {
@@ -65,7 +65,7 @@ namespace MapDestruction.Assets
             }
         }
 
-        public static void Decode(byte[] src, int off, int len, byte[] dst, int dstLen)
+        public static int Decode(byte[] src, int off, int len, byte[] dst, int dstLen)
         {
             if (len < 5) throw new InvalidDataException("LZMA: 속성 없음");
             byte propByte = src[off];
@@ -173,6 +173,7 @@ namespace MapDestruction.Assets
                 int from = pos - (int)rep0 - 1;
                 for (int k = 0; k < copyLen && pos < dstLen; k++) dst[pos++] = dst[from + k];
             }
+            return pos;
         }
     }
 }
