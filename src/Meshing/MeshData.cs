@@ -151,6 +151,11 @@ namespace MapDestruction.Meshing
             };
             for (int pass = 0; pass < maxPasses; pass++)
             {
+                int grow = 0;   // a pass adds one triangle per long edge: stop before it passes the cap
+                foreach (var tris in Sub)
+                    for (int t = 0; t + 2 < tris.Count; t += 3)
+                        grow += (longE(tris[t], tris[t + 1]) ? 1 : 0) + (longE(tris[t + 1], tris[t + 2]) ? 1 : 0) + (longE(tris[t + 2], tris[t]) ? 1 : 0);
+                if (TriangleCount + grow > maxTriangles) break;
                 bool changed = false;
                 mid.Clear();
                 for (int s = 0; s < Sub.Length; s++)
@@ -194,7 +199,7 @@ namespace MapDestruction.Meshing
                     }
                     Sub[s] = newTris;
                 }
-                if (!changed || TriangleCount > maxTriangles) break;
+                if (!changed) break;
             }
         }
 
