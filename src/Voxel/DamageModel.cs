@@ -201,12 +201,12 @@ namespace MapDestruction.Voxel
                                     if ((newDisp - ch.Disp[id]).SqrMag > 1e-6f)
                                     {
                                         chunkChanged = true;
+                                        res.AnyDisp = true;
                                         VoxelWorld.MarkDamaged(pos);
                                         ExpandBounds(ref mnx, ref mny, ref mnz, ref mxx, ref mxy, ref mxz, ix, jy, kz);
                                     }
                                     ch.Disp[id] = newDisp;
                                     ch.HasDisp = true;
-                                    res.AnyDisp = true;
                                 }
                             }
                         }
