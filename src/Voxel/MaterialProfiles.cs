@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace MapDestruction.Voxel
 {
@@ -33,7 +34,7 @@ namespace MapDestruction.Voxel
         public static readonly MaterialProfile Default = P("Default", 140f,  0.13f, 0.075f, 0.06f, 3f, 0f, 0f, 0f, 2200f, 1.0f, 0.72f, false);
 
         /// <summary>
-        /// 이름 부분일치(대소문자 무시). 우선순위 위→아래: 유리 > 금속 > 나무 > 석고 > 벽돌 > 흙·모래 > 암석 > 콘크리트.
+        /// 이름 부분일치(대소문자 무시; 세 글자 이하 키워드는 단어 첫머리에서만). 우선순위 위→아래: 유리 > 금속 > 나무 > 석고 > 벽돌 > 흙·모래 > 암석 > 콘크리트.
         /// 매칭 없으면 null(호출 측이 Default 사용).
         /// </summary>
         public static MaterialProfile TryClassify(string text)
@@ -43,7 +44,7 @@ namespace MapDestruction.Voxel
             foreach (var entry in Table)
             {
                 foreach (var kw in entry.Keywords)
-                    if (s.Contains(kw)) return entry.Profile;
+                    if (kw.Length > 3 ? s.Contains(kw) : Regex.IsMatch(s, "(?<![a-z])" + kw)) return entry.Profile;
             }
             return null;
         }
