@@ -141,8 +141,7 @@ namespace MapDestruction.Destruction
         public void AbortBuild()
         {
             if (Ready) return;
-            foreach (Piece p in _groups.Values)
-                if (p.Go != null) UnityEngine.Object.Destroy(p.Go);
+            foreach (Piece p in _groups.Values) Destroy(p);
             _groups.Clear();
             _buildQueue.Clear();
         }
