@@ -119,7 +119,7 @@ namespace MapDestruction.Destruction
         public void AbortBuild()
         {
             if (Ready) return;
-            foreach (var p in _groups.Values) if (p.Go != null) UnityEngine.Object.Destroy(p.Go);
+            foreach (var p in _groups.Values) DestroyPiece(p.Go, p.Mesh);
             _groups.Clear();
             _buildQueue.Clear();
         }
