@@ -291,7 +291,7 @@ public sealed class Sim
             Contact.Send(h.collider, new Collision(own, v * mass, v, new ContactPoint(h.point, h.normal, h.collider, own)));
             result = $"hit {h.collider.gameObject.name}";
         }
-        if (who == null) Object.Destroy(rb.gameObject);
+        if (rb != _playerBody && rb != _npcBody) Object.Destroy(rb.gameObject);
         return result;
     }
 
